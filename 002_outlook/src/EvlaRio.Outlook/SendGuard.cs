@@ -41,6 +41,23 @@ namespace EvlaRio.Outlook
         private bool _resending;
         private bool _intercepted;
 
+        public SendGuard(Application app, Func<bool> active, Func<int> undoSeconds, Func<string> email,
+            Func<string, Task<ScheduledCancelResult>> cancel, Action<string> log, Func<MailItem, Action, bool> intercept)
+        {
+            _app = app;
+            _active = active;
+            _undoSeconds = undoSeconds;
+            _email = email;
+            _cancel = cancel;
+            _log = log;
+            _intercept = intercept;
+            _temp = Path.Combine(Path.GetTempPath(), "EvlaRio", "Senden");
+            CleanTemp(TimeSpan.FromDays(1));
+            ((ApplicationEvents_11_Event)_app).ItemSend += OnItemSend;
+        }
+
+        public void Dispose() => ((ApplicationEvents_11_Event)_app).ItemSend -= OnItemSend;
+
         /// <summary>Whether the mail is sent from the account this add-in is used with.</summary>
         public bool IsOwn(MailItem mail)
         {

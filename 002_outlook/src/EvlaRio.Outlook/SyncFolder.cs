@@ -72,7 +72,7 @@ namespace EvlaRio.Outlook
             }
             finally
             {
-                System.Runtime.InteropServices.Marshal.ReleaseComObject(item);
+                if (System.Runtime.InteropServices.Marshal.IsComObject(item)) System.Runtime.InteropServices.Marshal.ReleaseComObject(item);
             }
         }
 
@@ -89,7 +89,7 @@ namespace EvlaRio.Outlook
             }
             finally
             {
-                System.Runtime.InteropServices.Marshal.ReleaseComObject(item);
+                if (System.Runtime.InteropServices.Marshal.IsComObject(item)) System.Runtime.InteropServices.Marshal.ReleaseComObject(item);
             }
         }
 
@@ -104,7 +104,7 @@ namespace EvlaRio.Outlook
             }
             finally
             {
-                System.Runtime.InteropServices.Marshal.ReleaseComObject(item);
+                if (System.Runtime.InteropServices.Marshal.IsComObject(item)) System.Runtime.InteropServices.Marshal.ReleaseComObject(item);
             }
         }
 
@@ -143,7 +143,7 @@ namespace EvlaRio.Outlook
             }
             finally
             {
-                System.Runtime.InteropServices.Marshal.ReleaseComObject(item);
+                if (System.Runtime.InteropServices.Marshal.IsComObject(item)) System.Runtime.InteropServices.Marshal.ReleaseComObject(item);
             }
         }
 

@@ -6,10 +6,11 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using EvlaRio.Core.Api;
-using Outlook = Microsoft.Office.Interop.Outlook;
 
 namespace EvlaRio.Outlook
 {
+    using Outlook = Microsoft.Office.Interop.Outlook;
+
     /// <summary>
     /// Firmen-Cloud als Anhang-Ziel: Übersteigen Dateianhänge die vom Cloud-Dienst gemeldete
     /// Grenze, werden die Dateien nach dem Klick auf „Senden" in die Firmen-Cloud hochgeladen

@@ -52,7 +52,7 @@ namespace EvlaRio.Outlook
                     }
                     finally
                     {
-                        Marshal.ReleaseComObject(account);
+                        if (Marshal.IsComObject(account)) Marshal.ReleaseComObject(account);
                     }
                 }
 

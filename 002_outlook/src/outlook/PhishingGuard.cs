@@ -41,6 +41,35 @@ namespace EvlaRio.Outlook
 
         private readonly HashSet<Outlook.Inspector> _watched;
 
+        public PhishingGuard(Outlook.Application app, Action<string> log, Func<string, string, Task<PhishingReportResult>> report)
+        {
+            _app = app;
+            _log = log;
+            _report = report;
+            _explorer = app.ActiveExplorer();
+            _inspectors = app.Inspectors;
+            _slots = new Dictionary<object, Slot>();
+            _watched = new HashSet<Outlook.Inspector>();
+            if (_explorer != null)
+            {
+                _explorer.SelectionChange += OnSelectionChange;
+            }
+            _inspectors.NewInspector += OnNewInspector;
+        }
+
+        public void Dispose()
+        {
+            if (_explorer != null)
+            {
+                _explorer.SelectionChange -= OnSelectionChange;
+            }
+            _inspectors.NewInspector -= OnNewInspector;
+            foreach (object window in _slots.Keys.ToList())
+            {
+                Remove(window);
+            }
+        }
+
         // Ohne Angaben wird jede Leiste ausgeblendet. Kommen sie zum ersten Mal, wird die
         // aktuelle Auswahl sofort geprüft.
         public void Update(EvlaRio.Core.Api.PhishingInfo info)
@@ -131,7 +160,7 @@ namespace EvlaRio.Outlook
             }
 
             PhishingResult result = Analyze(mail);
-            if (result.Level == PhishingLevel.Clean)
+            if (result.Level == PhishingLevel.OwnSender)
             {
                 if (slot != null)
                 {

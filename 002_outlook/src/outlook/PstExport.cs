@@ -121,7 +121,7 @@ namespace EvlaRio.Outlook
 
                 object moved = mail.Move(_folder);
 
-                if (moved != null)
+                if (moved != null && Marshal.IsComObject(moved))
                 {
                     Marshal.ReleaseComObject(moved);
                 }
@@ -148,7 +148,7 @@ namespace EvlaRio.Outlook
         {
             if (_folder != null)
             {
-                Marshal.ReleaseComObject(_folder);
+                if (Marshal.IsComObject(_folder)) Marshal.ReleaseComObject(_folder);
                 _folder = null;
             }
 

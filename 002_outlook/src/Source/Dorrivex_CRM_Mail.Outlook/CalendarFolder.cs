@@ -84,17 +84,17 @@ namespace EvlaRio.Outlook
                             Body = ai.Body ?? "",
                             Busy = OutlookMapping.Busy((int)ai.BusyStatus),
                         });
-                        System.Runtime.InteropServices.Marshal.ReleaseComObject(ai);
+                        if (System.Runtime.InteropServices.Marshal.IsComObject(ai)) System.Runtime.InteropServices.Marshal.ReleaseComObject(ai);
                     }
                     finally
                     {
-                        System.Runtime.InteropServices.Marshal.ReleaseComObject(ex);
+                        if (System.Runtime.InteropServices.Marshal.IsComObject(ex)) System.Runtime.InteropServices.Marshal.ReleaseComObject(ex);
                     }
                 }
             }
             finally
             {
-                System.Runtime.InteropServices.Marshal.ReleaseComObject(pattern);
+                if (System.Runtime.InteropServices.Marshal.IsComObject(pattern)) System.Runtime.InteropServices.Marshal.ReleaseComObject(pattern);
             }
             return v;
         }
@@ -198,7 +198,7 @@ namespace EvlaRio.Outlook
             }
             finally
             {
-                System.Runtime.InteropServices.Marshal.ReleaseComObject(pattern);
+                if (System.Runtime.InteropServices.Marshal.IsComObject(pattern)) System.Runtime.InteropServices.Marshal.ReleaseComObject(pattern);
             }
         }
 
@@ -247,13 +247,13 @@ namespace EvlaRio.Outlook
                     }
                     finally
                     {
-                        System.Runtime.InteropServices.Marshal.ReleaseComObject(occ);
+                        if (System.Runtime.InteropServices.Marshal.IsComObject(occ)) System.Runtime.InteropServices.Marshal.ReleaseComObject(occ);
                     }
                 }
             }
             finally
             {
-                System.Runtime.InteropServices.Marshal.ReleaseComObject(pattern);
+                if (System.Runtime.InteropServices.Marshal.IsComObject(pattern)) System.Runtime.InteropServices.Marshal.ReleaseComObject(pattern);
             }
         }
 

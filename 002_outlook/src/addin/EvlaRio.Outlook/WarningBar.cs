@@ -134,7 +134,7 @@ namespace EvlaRio.Outlook
         public void Show(PhishingResult result)
         {
             _reasons = result.Reasons;
-            bool danger = result.Level == PhishingLevel.Danger;
+            bool danger = result.Level == PhishingLevel.Suspicious;
             BackColor = danger ? Look.DangerSoft : ExternalSoft;
             ForeColor = danger ? Look.Danger : ExternalInk;
             _title.Text = danger ? "⚠ Vorsicht, möglicherweise Phishing:" : "Externer Absender:";

@@ -295,14 +295,14 @@ namespace EvlaRio.Outlook {
 						if (string.Equals(name, full, StringComparison.OrdinalIgnoreCase)) return true;
 					} catch (COMException) {
 					} finally {
-						Marshal.ReleaseComObject(one[0]);
+						if (Marshal.IsComObject(one[0])) Marshal.ReleaseComObject(one[0]);
 					}
 				}
 			} catch (COMException) {
 			} finally {
-				if (moniker != null) Marshal.ReleaseComObject(moniker);
-				if (ctx != null) Marshal.ReleaseComObject(ctx);
-				if (table != null) Marshal.ReleaseComObject(table);
+				if (moniker != null && Marshal.IsComObject(moniker)) Marshal.ReleaseComObject(moniker);
+				if (ctx != null && Marshal.IsComObject(ctx)) Marshal.ReleaseComObject(ctx);
+				if (table != null && Marshal.IsComObject(table)) Marshal.ReleaseComObject(table);
 			}
 			return false;
 		}

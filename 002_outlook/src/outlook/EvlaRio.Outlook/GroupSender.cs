@@ -33,6 +33,36 @@ namespace EvlaRio.Outlook {
 		private MailItem _selected;
 		private string _selectedGroup;
 
+		public GroupSender(Microsoft.Office.Interop.Outlook.Application app, Action<string> log, Func<string, bool> maySend) {
+			_app = app;
+			_log = log;
+			_maySend = maySend;
+			_explorer = app.ActiveExplorer();
+			_inspectors = app.Inspectors;
+			_explorer.SelectionChange += Select;
+			_inspectors.NewInspector += OnNewInspector;
+			Select();
+		}
+
+		public void Dispose() {
+			Hook(false);
+			_explorer.SelectionChange -= Select;
+			_inspectors.NewInspector -= OnNewInspector;
+		}
+
+		// Antworten und Weiterleiten hängen an der markierten Mail und ziehen mit der Auswahl um.
+		private void Select() => Guard(() => {
+			Hook(false);
+			OnSelectionChange();
+			Hook(true);
+		});
+
+		private void Hook(bool on) {
+			if (!(_selected is ItemEvents_10_Event events)) return;
+			if (on) { events.Reply += OnReply; events.ReplyAll += OnReplyAll; events.Forward += OnForward; }
+			else { events.Reply -= OnReply; events.ReplyAll -= OnReplyAll; events.Forward -= OnForward; }
+		}
+
 		private void OnSelectionChange() => Guard(() => {
 			_selected = _explorer.Selection.Count == 1 ? _explorer.Selection[1] as MailItem : null;
 			_selectedGroup = _selected?.Parent is MAPIFolder folder ? GroupOf(folder.FolderPath) : null;

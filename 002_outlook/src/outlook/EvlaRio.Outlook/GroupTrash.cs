@@ -18,6 +18,32 @@ namespace EvlaRio.Outlook {
 		private MAPIFolder _groupTrash;
 		private bool _moving;
 
+		public GroupTrash(Microsoft.Office.Interop.Outlook.Application app, Action<string> log) {
+			_app = app;
+			_log = log;
+			_explorer = app.ActiveExplorer();
+			_explorer.FolderSwitch += Switch;
+			Switch();
+		}
+
+		public void Dispose() {
+			_explorer.FolderSwitch -= Switch;
+			Hook(false);
+		}
+
+		// BeforeItemMove hängt am geöffneten Ordner und zieht mit jedem Ordnerwechsel um.
+		private void Switch() => Guard(() => {
+			Hook(false);
+			OnFolderSwitch();
+			Hook(true);
+		});
+
+		private void Hook(bool on) {
+			if (!(_folder is MAPIFolderEvents_12_Event events)) return;
+			if (on) events.BeforeItemMove += OnBeforeItemMove;
+			else events.BeforeItemMove -= OnBeforeItemMove;
+		}
+
 		private void OnFolderSwitch() => Guard(() => {
 			_folder = _explorer.CurrentFolder;
 			_groupTrash = TrashOf(_folder);
@@ -44,7 +70,7 @@ namespace EvlaRio.Outlook {
 				cancel = true;
 				_moving = true;
 				if (sameFolder) Delete(Move(item, moveTo));
-				else { var moved = Move(item, _groupTrash); if (moved != null) System.Runtime.InteropServices.Marshal.ReleaseComObject(moved); }
+				else { var moved = Move(item, _groupTrash); if (moved != null && System.Runtime.InteropServices.Marshal.IsComObject(moved)) System.Runtime.InteropServices.Marshal.ReleaseComObject(moved); }
 			} catch (System.Exception e) {
 				cancel = false;
 				_log("Gruppenpostfach löschen: " + e.Message);

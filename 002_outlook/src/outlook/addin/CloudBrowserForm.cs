@@ -580,7 +580,7 @@ namespace EvlaRio.Outlook
             if (links == null) return;
             try { Clipboard.SetText(links[0].Url); } catch (Exception) { }
             Say("Link kopiert, gültig bis " + Until.ToString("dd.MM.yyyy") + ": " + links[0].Url);
-            if (Password != null) CloudForm.ShowPassword(Password);
+            if (Password != null) CloudForm.ShowPassword(Password, false);
         }
 
         private async Task InsertAsync()

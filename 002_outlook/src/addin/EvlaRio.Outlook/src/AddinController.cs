@@ -328,7 +328,7 @@ namespace EvlaRio.Outlook
         private ApiClient Client(TimeSpan? timeout)
         {
             var token = Settings.Token(_protector);
-            if (token == null) throw new ApiException(ApiErrorKind.Rejected, 401, "Nicht registriert.");
+            if (token == null) throw new ApiException(ApiErrorKind.Unauthorized, 401, "Nicht registriert.");
             return new ApiClient(Settings.ServerUrl, token, null, timeout);
         }
 
@@ -656,7 +656,7 @@ namespace EvlaRio.Outlook
                             if (item.Sent) noReply++;
                         }
                         catch (ApiException e) when (!e.TokenRejected
-                            && e.Kind == ApiErrorKind.Http4xx)
+                            && e.Status >= 400 && e.Status < 500)
                         {
                             error = e.Message;
                         }

@@ -1,0 +1,168 @@
+// Stand-in for Outlook itself: opens the mailbox, writes the profile, loads the add-in and sends over SMTP.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net.Mail;
+using System.Text;
+using System.Windows.Forms;
+using System.Xml.Linq;
+using EvlaRio.Outlook;
+using Microsoft.Office.Core;
+using Microsoft.Office.Interop.Outlook;
+using Microsoft.Win32;
+using OutlookStandIn;
+
+namespace OutlookHost
+{
+    internal static class Program
+    {
+        private const string Prop = "http://schemas.microsoft.com/mapi/proptag/";
+
+        internal static OutlookApplication App;
+        internal static TaskPanes Panes;
+        internal static ThisAddIn AddIn;
+        internal static IRibbonExtensibility Ribbon;
+        private static readonly Dictionary<string, (XElement ui, RibbonUI handle)> Loaded = new Dictionary<string, (XElement, RibbonUI)>();
+
+        [STAThread]
+        private static int Main(string[] args)
+        {
+            var options = new Dictionary<string, string>();
+            for (var i = 0; i + 1 < args.Length; i += 2) options[args[i]] = args[i + 1];
+            options.TryGetValue("--profile", out var profile);
+            options.TryGetValue("--account", out var account);
+            options.TryGetValue("--smtp", out var smtp);
+            if (profile == null || account == null || smtp == null || smtp.LastIndexOf(':') < 1)
+            {
+                Console.Error.WriteLine("Aufruf: mono OutlookHost.exe --profile <Ordner> --account <Adresse> [--name <Anzeigename>] " +
+                                        "[--eml <Ordner mit .eml-Dateien>] --smtp <Host:Port>");
+                return 2;
+            }
+            options.TryGetValue("--name", out var name);
+            options.TryGetValue("--eml", out var eml);
+
+            System.Windows.Forms.Application.EnableVisualStyles();
+            Load(profile, account, name, eml, smtp);
+            System.Windows.Forms.Application.Run(new ExplorerForm());
+            return 0;
+        }
+
+        /// <summary>Opens the mailbox, writes the profile and loads the add-in; Startup follows once the message loop runs.</summary>
+        internal static void Load(string profile, string account, string name, string eml, string smtp)
+        {
+            Loaded.Clear();
+            App = new OutlookApplication(Path.GetFullPath(profile), account, name ?? account);
+            if (App.IsFirstStart && eml != null) Import((OutlookFolder)App.Session.Mailbox.GetRootFolder(), Path.GetFullPath(eml));
+            using (var key = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Office\16.0\Outlook\Profiles\" +
+                                                               App.Session.CurrentProfileName + @"\9375CFF0413111d3B88A00104B2A6676\00000001"))
+            {
+                key.SetValue("Email", Encoding.Unicode.GetBytes(account + "\0"), RegistryValueKind.Binary);
+            }
+            App.Transport = mail => Send(mail, smtp, account);
+
+            Panes = new TaskPanes();
+            AddIn = new ThisAddIn { Application = App, CustomTaskPanes = Panes };
+            Globals.ThisAddIn = AddIn;
+            Ribbon = AddIn.CreateRibbonExtensibilityObject();
+            App.Displayed += inspector => new InspectorForm(inspector).Show();
+        }
+
+        /// <summary>The add-in's customUI for one ribbon ID, asked for once as Office does; its onLoad gets the IRibbonUI.</summary>
+        internal static XElement CustomUI(string ribbonId, out RibbonUI handle)
+        {
+            if (!Loaded.TryGetValue(ribbonId, out var entry))
+            {
+                var xml = Ribbon?.GetCustomUI(ribbonId);
+                Loaded[ribbonId] = entry = (string.IsNullOrEmpty(xml) ? null : XElement.Parse(xml), new RibbonUI());
+                var onLoad = (string)entry.ui?.Attribute("onLoad");
+                if (onLoad != null) RibbonItems.Call(onLoad, entry.handle);
+            }
+            handle = entry.handle;
+            return entry.ui;
+        }
+
+        /// <summary>Runs a user's command; what goes wrong is shown as Outlook shows it.</summary>
+        internal static void Guard(IWin32Window owner, Action action)
+        {
+            try
+            {
+                action();
+            }
+            catch (System.Exception e)
+            {
+                MessageBox.Show(owner, e.Message, "Outlook", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            }
+        }
+
+        /// <summary>Fills the new mailbox: each subfolder of <paramref name="dir"/> is a folder, each .eml file a received mail.</summary>
+        private static void Import(OutlookFolder root, string dir)
+        {
+            foreach (var file in Directory.GetFiles(dir, "*.eml", SearchOption.AllDirectories).OrderBy(f => f, StringComparer.Ordinal))
+            {
+                var folder = root;
+                foreach (var part in Path.GetDirectoryName(file).Substring(dir.Length).Split(new[] { '/', '\\' }, StringSplitOptions.RemoveEmptyEntries))
+                {
+                    folder = folder.Children.FirstOrDefault(f => f.Name == part) ?? (OutlookFolder)folder.Folders.Add(part);
+                }
+                var message = MsgReader.Mime.Message.Load(new FileInfo(file));
+                var headers = message.Headers;
+                var mail = (OutlookMail)folder.Items.Add(OlItemType.olMailItem);
+                mail.SenderEmailAddress = headers.From?.Address;
+                mail.SenderName = string.IsNullOrEmpty(headers.From?.DisplayName) ? headers.From?.Address : headers.From.DisplayName;
+                mail.SenderEmailType = "SMTP";
+                string Names(IEnumerable<MsgReader.Mime.Header.RfcMailAddress> list) =>
+                    string.Join("; ", list.Select(a => string.IsNullOrEmpty(a.DisplayName) ? a.Address : a.DisplayName + " <" + a.Address + ">"));
+                mail.To = Names(headers.To);
+                mail.CC = Names(headers.Cc);
+                mail.Subject = headers.Subject;
+                mail.SentOn = mail.ReceivedTime = headers.DateSent.LocalDateTime;
+                mail.Sent = true;
+                if (message.HtmlBody != null) mail.HTMLBody = message.HtmlBody.GetBodyAsText();
+                else
+                {
+                    mail.Body = message.TextBody?.GetBodyAsText() ?? "";
+                    mail.BodyFormat = OlBodyFormat.olFormatPlain;
+                }
+                foreach (var attachment in message.Attachments)
+                {
+                    var added = mail.AddAttachment(attachment.FileName, attachment.Body);
+                    if (!string.IsNullOrEmpty(attachment.ContentId)) added.PropertyAccessor.SetProperty(Prop + "0x3712001F", attachment.ContentId);
+                }
+                var raw = File.ReadAllText(file).Replace("\r\n", "\n");
+                var end = raw.IndexOf("\n\n", StringComparison.Ordinal);
+                mail.PropertyAccessor.SetProperty(Prop + "0x007D001F", (end < 0 ? raw : raw.Substring(0, end + 1)).Replace("\n", "\r\n"));
+                if (!string.IsNullOrEmpty(headers.MessageId)) mail.PropertyAccessor.SetProperty(Prop + "0x1035001F", "<" + headers.MessageId.Trim('<', '>') + ">");
+                mail.Save();
+            }
+        }
+
+        /// <summary>Hands a sent mail to the company mail server, with the internet headers the add-in set.</summary>
+        private static void Send(OutlookMail mail, string server, string account)
+        {
+            var colon = server.LastIndexOf(':');
+            using (var client = new SmtpClient(server.Substring(0, colon), int.Parse(server.Substring(colon + 1))))
+            using (var message = new MailMessage())
+            {
+                var from = mail.SendUsingAccount?.SmtpAddress ?? account;
+                message.From = new MailAddress(string.IsNullOrEmpty(mail.SentOnBehalfOfName) ? from : mail.SentOnBehalfOfName);
+                if (!string.IsNullOrEmpty(mail.SentOnBehalfOfName)) message.Sender = new MailAddress(from);
+                foreach (Recipient r in mail.Recipients)
+                {
+                    (r.Type == (int)OlMailRecipientType.olCC ? message.CC : r.Type == (int)OlMailRecipientType.olBCC ? message.Bcc : message.To).Add(r.Address);
+                }
+                message.Subject = mail.Subject ?? "";
+                message.SubjectEncoding = message.BodyEncoding = Encoding.UTF8;
+                message.IsBodyHtml = mail.BodyFormat == OlBodyFormat.olFormatHTML;
+                message.Body = message.IsBodyHtml ? mail.HTMLBody : mail.Body;
+                foreach (OutlookAttachment a in mail.Attachments)
+                {
+                    message.Attachments.Add(new System.Net.Mail.Attachment(new MemoryStream(a.Data), a.FileName));
+                }
+                if (mail.MessageId != null) message.Headers.Add("Message-ID", mail.MessageId);
+                foreach (var header in mail.InternetHeaders()) message.Headers.Add(header.Key, header.Value);
+                client.Send(message);
+            }
+        }
+    }
+}

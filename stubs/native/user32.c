@@ -1,0 +1,19 @@
+/* Stand-in for user32.dll (Windows): no window of the stand-in is known to Windows, so none is in front. */
+#include <stdint.h>
+
+void *GetForegroundWindow(void)
+{
+    return 0;
+}
+
+/* Without windows there is no ancestor (NULL) and no rectangle (FALSE). */
+void *GetAncestor(void *hwnd, uint32_t flags)
+{
+    return 0;
+}
+
+int32_t GetWindowRect(void *hwnd, int32_t *rect)
+{
+    rect[0] = rect[1] = rect[2] = rect[3] = 0;
+    return 0;
+}
