@@ -1,0 +1,157 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Windows.Forms;
+using EvlaRio.Outlook;
+using Microsoft.Office.Interop.Outlook;
+using OutlookStandIn;
+using Xunit;
+
+namespace EvlaRio.Tests.Jobs
+{
+    public class CloudAndArchiveTests
+    {
+        [Fact]
+        public void SaveToCloudPutsTheAttachmentIntoMyFiles()
+        {
+            Desk.Run(() =>
+            {
+                using (var stage = new Stage())
+                {
+                    Sync(stage);
+                    var mail = (OutlookMail)stage.Folder("Posteingang").Contents.First(i => i.Subject == "Protokoll der Teamsitzung");
+                    Desk.OnNextForm(form => Desk.Click(form, "Speichern"));
+                    stage.Click("SaveToCloud", new AttachmentList(mail.Attachments.Cast<Attachment>()));
+                    Desk.Until(() => stage.Log.Contains("Firmen-Cloud: 1 Anhang/Anhänge gespeichert"), "gespeichert");
+
+                    using (var anna = stage.Portal.As())
+                        Assert.Contains(anna.CloudListAsync("meine", 0).Result.Items, e => e.Name == "Protokoll.txt" && e.Size == mail.Attachments[1].Size);
+                }
+            });
+        }
+
+        [Fact]
+        public void LargeAttachmentIsSentAsCloudLink()
+        {
+            Desk.Run(() =>
+            {
+                using (var stage = new Stage())
+                {
+                    Sync(stage);
+                    var file = Path.Combine(Stage.NewFolder("anhang"), "Baupläne.pdf");
+                    File.WriteAllBytes(file, new byte[11 * 1024 * 1024]);
+                    var mail = (MailItem)stage.App.CreateItem(OlItemType.olMailItem);
+                    mail.To = "kunde@extern.example";
+                    mail.Subject = "Pläne";
+                    mail.Body = "Anbei die Pläne.";
+                    mail.Attachments.Add(file);
+                    Desk.OnNextForm(form => Desk.Click(form, "Als Link senden"));
+                    Assert.Throws<COMException>(() => mail.Send());
+
+                    var sent = Path.Combine(stage.Portal.Data, "sent");
+                    Desk.Until(() => Directory.Exists(sent) && Directory.GetFiles(sent).Any(), "Mail beim Mailserver");
+                    var eml = File.ReadAllText(Directory.GetFiles(sent).Single());
+                    Assert.DoesNotContain("multipart", eml);
+                    var html = Encoding.UTF8.GetString(Convert.FromBase64String(eml.Substring(eml.IndexOf("\r\n\r\n") + 4)));
+                    var link = Regex.Match(html, "<a href=\"(" + Regex.Escape(stage.Portal.Url) + "/s/\\w+)\">Baupl&#228;ne.pdf</a>");
+                    Assert.True(link.Success, html);
+                    Assert.Equal(11 * 1024 * 1024, new WebClient().DownloadData(link.Groups[1].Value).Length);
+                }
+            });
+        }
+
+        [Fact]
+        public void InsertLinksPutsTheShareLinkIntoTheMail()
+        {
+            Desk.Run(() =>
+            {
+                using (var stage = new Stage())
+                {
+                    var mail = (MailItem)stage.App.CreateItem(OlItemType.olMailItem);
+                    var inspector = stage.App.Open(mail);
+                    Desk.OnNextForm(form =>
+                    {
+                        var list = Desk.All<ListView>(form).Single();
+                        Desk.Until(() => list.Items.Count > 0, "Dateien geladen");
+                        list.Items.Cast<ListViewItem>().First(i => i.Text == "Notizen.txt").Selected = true;
+                        Desk.Click(form, "Als Link einfügen");
+                    });
+                    stage.Click("InsertLinks", inspector);
+
+                    var link = Regex.Match(mail.HTMLBody, "<a href=\"(" + Regex.Escape(stage.Portal.Url) + "/s/\\w+)\">Notizen.txt</a>");
+                    Assert.True(link.Success, mail.HTMLBody);
+                    Assert.Equal(File.ReadAllText(Path.Combine(Stage.Root, "stubs", "Server", "seed", "cloud", "203")), new WebClient().DownloadString(link.Groups[1].Value));
+                }
+            });
+        }
+
+        [Fact]
+        public void CloudBrowserOpensAFolderAndCreatesANewOne()
+        {
+            Desk.Run(() =>
+            {
+                using (var stage = new Stage())
+                {
+                    stage.Click("Cloud");
+                    var form = Desk.Open<CloudBrowserForm>();
+                    var list = Desk.All<ListView>(form).Single();
+                    Desk.Until(() => list.Items.Count > 0, "Dateien geladen");
+                    list.Items.Cast<ListViewItem>().First(i => i.Text == "Projekte").Selected = true;
+                    // A double click on the folder, as the list raises it.
+                    typeof(Control).GetMethod("OnDoubleClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(list, new object[] { EventArgs.Empty });
+                    Desk.Until(() => list.Items.Cast<ListViewItem>().Any(i => i.Text == "Angebot.docx"), "Ordner Projekte offen");
+
+                    Desk.OnNextForm(dialog =>
+                    {
+                        Desk.All<TextBox>(dialog).Single().Text = "Entwürfe 2027";
+                        Desk.Click(dialog, "Anlegen");
+                    });
+                    Desk.Click(form, "Neuer Ordner");
+                    Desk.Until(() => list.Items.Cast<ListViewItem>().Any(i => i.Text == "Entwürfe 2027"), "Ordner angelegt");
+
+                    using (var anna = stage.Portal.As())
+                        Assert.Contains(anna.CloudListAsync("meine", 101).Result.Items, e => e.Name == "Entwürfe 2027" && e.IsFolder);
+                }
+            });
+        }
+
+        [Fact]
+        public void ArchiveFindsAMailAndRestoresIt()
+        {
+            Desk.Run(() =>
+            {
+                using (var stage = new Stage())
+                {
+                    stage.Click("Archive");
+                    var form = Desk.Open<ArchiveForm>();
+                    var list = Desk.All<ListView>(form).Single();
+                    var search = Desk.Find<Button>(form, "Suchen");
+                    Desk.Until(() => search.Enabled && list.Items.Count > 0, "Archiv geladen");
+
+                    Desk.All<TextBox>(form).First(t => !t.ReadOnly).Text = "2026-117";
+                    search.PerformClick();
+                    Desk.Until(() => search.Enabled && list.Items.Count > 0, "gesucht");
+                    Assert.Equal("Angebot 2026-117", Assert.Single(list.Items.Cast<ListViewItem>()).SubItems[2].Text);
+
+                    list.Items[0].Checked = true;
+                    Desk.Click(form, "Wiederherstellen");
+                    var restored = Path.Combine(stage.Portal.Data, "restored", Portal.Anna, "2.eml");
+                    Desk.Until(() => File.Exists(restored), "wiederhergestellt");
+                    Assert.Contains("Subject: Angebot 2026-117", File.ReadAllText(restored));
+                }
+            });
+        }
+
+        /// <summary>What the sync timer calls; it loads the cloud's rules.</summary>
+        private static void Sync(Stage stage)
+        {
+            var sync = stage.Controller.SyncAsync(false);
+            Desk.Until(() => sync.IsCompleted, "Abgleich");
+        }
+    }
+}
