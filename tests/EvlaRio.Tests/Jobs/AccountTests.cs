@@ -21,7 +21,7 @@ namespace EvlaRio.Tests.Jobs
                 // Ben has booked „senden“; the undo choice shows once the timer has fetched the modules.
                 using (var stage = new Stage(Portal.Ben, Portal.BenPassword))
                 {
-                    Wait(stage.Controller.RefreshVacationAsync());
+                    Desk.Wait(stage.Controller.RefreshVacationAsync());
                     stage.Click("Settings");
                     var form = Desk.Open<SettingsForm>();
                     Desk.Until(() => Desk.All<Label>(form).Any(l => l.Visible && l.Text == "Speicherplatz: 0 KB von 2,0 GB belegt (0 %)"), "Speicherplatz");
@@ -65,7 +65,7 @@ namespace EvlaRio.Tests.Jobs
                     using (var client = new ApiClient(stage.Portal.Url, AddinSettings.Load(stage.Settings).Token(new DpapiProtector())))
                         client.LogoutAsync().GetAwaiter().GetResult();
 
-                    Wait(stage.Controller.RefreshVacationAsync());
+                    Desk.Wait(stage.Controller.RefreshVacationAsync());
                     Assert.False(AddinSettings.Load(stage.Settings).HasToken);
                     Assert.Contains(Desk.All<Label>(Desk.Open<NoticeForm>()), l => l.Text == "Bitte erneut registrieren");
                 }
@@ -84,7 +84,7 @@ namespace EvlaRio.Tests.Jobs
                     stage.Click("Portal");
                     Desk.Until(() => said != null, "Hinweis");
 
-                    var ticket = JObject.Parse(File.ReadAllText(Path.Combine(stage.Portal.Data, "portal.json")))["tickets"].Single();
+                    var ticket = stage.Portal.State["tickets"].Single();
                     Assert.Equal(Portal.Anna, (string)ticket["email"]);
                     Assert.False((bool)ticket["revoked"]);
                     // Mono cannot hand a link to the browser; the add-in then names the portal.
@@ -151,7 +151,7 @@ namespace EvlaRio.Tests.Jobs
             {
                 using (var stage = new Stage(Portal.Ben, Portal.BenPassword))
                 {
-                    Wait(stage.Controller.RefreshVacationAsync());
+                    Desk.Wait(stage.Controller.RefreshVacationAsync());
                     string said = null;
                     Desk.OnNextForm(box => { said = Desk.MessageText(box); box.Close(); });
                     stage.Click("Archive");
@@ -162,6 +162,5 @@ namespace EvlaRio.Tests.Jobs
             });
         }
 
-        private static void Wait(System.Threading.Tasks.Task task) => Desk.Until(() => task.IsCompleted, "Abruf beim Portal");
     }
 }

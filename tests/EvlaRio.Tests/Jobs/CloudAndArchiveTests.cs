@@ -150,8 +150,7 @@ namespace EvlaRio.Tests.Jobs
         /// <summary>What the sync timer calls; it loads the cloud's rules.</summary>
         private static void Sync(Stage stage)
         {
-            var sync = stage.Controller.SyncAsync(false);
-            Desk.Until(() => sync.IsCompleted, "Abgleich");
+            Desk.Wait(stage.Controller.SyncAsync(false));
         }
     }
 }

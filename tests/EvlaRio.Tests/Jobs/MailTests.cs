@@ -25,7 +25,7 @@ namespace EvlaRio.Tests.Jobs
             {
                 using (var stage = new Stage())
                 {
-                    Wait(stage.Controller.SyncAsync(false));
+                    Desk.Wait(stage.Controller.SyncAsync(false));
                     var mail = Mail(stage.Folder("Posteingang"), "Dringend: Passwort läuft heute ab");
                     stage.App.Explorer.Select(mail);
                     var pane = ((TaskPanes)Globals.ThisAddIn.CustomTaskPanes).Of(stage.App.Explorer).Single();
@@ -35,7 +35,7 @@ namespace EvlaRio.Tests.Jobs
                     Desk.OnNextForm(confirm => confirm.DialogResult = DialogResult.Yes);
                     Desk.Click(pane.Control, "Als Phishing melden");
                     Desk.Until(() => stage.Folder("Junk-E-Mail").Contents.Contains(mail), "nach Junk-E-Mail verschoben");
-                    var report = Data(stage)["reports"].Single();
+                    var report = stage.Portal.State["reports"].Single();
                     Assert.Equal("service@firma-beispie1.de", (string)report["sender"]);
                     Assert.Equal(Portal.Anna, (string)report["by"]);
                 }
@@ -90,7 +90,7 @@ namespace EvlaRio.Tests.Jobs
             {
                 using (var stage = new Stage(Portal.Ben, Portal.BenPassword))
                 {
-                    Wait(stage.Controller.RefreshVacationAsync());
+                    Desk.Wait(stage.Controller.RefreshVacationAsync());
                     var mail = (MailItem)stage.App.CreateItem(OlItemType.olMailItem);
                     mail.To = "kunde@example.org";
                     mail.Subject = "Angebot 4711";
@@ -102,7 +102,7 @@ namespace EvlaRio.Tests.Jobs
                     Desk.Until(() => stage.App.Inspectors.Count == 1, "Mail wieder offen");
                     Assert.Equal("Angebot 4711", ((MailItem)stage.App.Inspectors[1].CurrentItem).Subject);
                     Assert.Empty(Directory.GetFiles(held));
-                    Assert.Empty(Data(stage)["scheduled"]);
+                    Assert.Empty(stage.Portal.State["scheduled"]);
                     Assert.False(File.Exists(Path.Combine(stage.Portal.Data, "sent.log")));
                 }
             });
@@ -129,7 +129,7 @@ namespace EvlaRio.Tests.Jobs
                     });
                     stage.Click("SendLater", stage.App.Inspectors[1]);
 
-                    var held = Data(stage)["scheduled"].Single();
+                    var held = stage.Portal.State["scheduled"].Single();
                     Assert.Equal(FollowupTimes.ToUnix(due), (long)held["due"]);
                     Assert.Contains("X-IDO-Send-At: " + FollowupTimes.ToUnix(due) + "; id=" + held["id"],
                         File.ReadAllText(Path.Combine(stage.Portal.Data, (string)held["file"])));
@@ -148,7 +148,7 @@ namespace EvlaRio.Tests.Jobs
                 {
                     var portal = stage.Portal.As();
                     string told = null;
-                    Desk.OnNextForm(box => { told = MessageText(box); box.Close(); });
+                    Desk.OnNextForm(box => { told = Desk.MessageText(box); box.Close(); });
                     stage.Click("FollowupTomorrow", tag: "morgen");
                     Assert.Equal("Bitte markieren Sie zuerst eine Mail.", told);
                     Assert.Empty(portal.FollowupsAsync().Result);
@@ -167,16 +167,5 @@ namespace EvlaRio.Tests.Jobs
         private static OutlookMail Mail(OutlookFolder folder, string subject) =>
             folder.Contents.OfType<OutlookMail>().Single(m => m.Subject == subject);
 
-        private static JObject Data(Stage stage) => JObject.Parse(File.ReadAllText(Path.Combine(stage.Portal.Data, "portal.json")));
-
-        private static void Wait(Task task)
-        {
-            Desk.Until(() => task.IsCompleted, "fertig");
-            task.GetAwaiter().GetResult();
-        }
-
-        /// <summary>The text of a message box (Mono draws it itself).</summary>
-        private static string MessageText(Form box) =>
-            (string)box.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(box);
     }
 }

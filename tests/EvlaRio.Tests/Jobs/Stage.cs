@@ -7,6 +7,7 @@ using System.Net.Sockets;
 using EvlaRio.Core.Api;
 using EvlaRio.Core.Settings;
 using EvlaRio.Outlook;
+using Newtonsoft.Json.Linq;
 using OutlookStandIn;
 using Host = OutlookHost.Program;
 
@@ -47,6 +48,9 @@ namespace EvlaRio.Tests.Jobs
             using (var anonymous = new ApiClient(Url))
                 return new ApiClient(Url, anonymous.RegisterAsync(email, password, "Test").GetAwaiter().GetResult().Token);
         }
+
+        /// <summary>What the portal keeps, as it wrote it last.</summary>
+        public JObject State => JObject.Parse(File.ReadAllText(Path.Combine(Data, "portal.json")));
 
         private static int FreePort()
         {

@@ -46,8 +46,7 @@ namespace EvlaRio.Tests.Jobs
                     // Im Kundenportal geändert: der Abruf des Zeitgebers bringt den Stand auf das Menüband.
                     var until = DateTime.Today.AddDays(7);
                     portal.SaveVacationAsync(new VacationRequest { Active = true, Subject = "Urlaub", Text = "Bin weg.", Until = VacationText.FormatDate(until) }).Wait();
-                    var refresh = stage.Controller.RefreshVacationAsync();
-                    Desk.Until(() => refresh.IsCompleted, "Notiz abgerufen");
+                    Desk.Wait(stage.Controller.RefreshVacationAsync());
                     Assert.Equal("Abwesenheitsnotiz: An bis " + until.ToString("dd.MM.yyyy"),
                                  ((Ribbon)Host.Ribbon).GetScreentip(new RibbonControl("Vacation", stage.App.Explorer)));
                 }
@@ -141,8 +140,7 @@ namespace EvlaRio.Tests.Jobs
                     paul.Email1Address = "paul@neumann.example";
                     paul.Save();
 
-                    var sync = stage.Controller.SyncAsync(false);
-                    Desk.Until(() => sync.IsCompleted, "Abgleich");
+                    Desk.Wait(stage.Controller.SyncAsync(false));
 
                     Assert.Contains(stage.Folder("Kalender").Contents, i => i.Subject == "Teamrunde");
                     Assert.Contains(stage.Folder("Kontakte").Contents.OfType<ContactItem>(), c => c.FullName == "Martina Meier");
@@ -177,8 +175,7 @@ namespace EvlaRio.Tests.Jobs
                     const string account = @"Software\Microsoft\Office\16.0\Outlook\Profiles\Outlook\9375CFF0413111d3B88A00104B2A6676\00000001";
                     using (var key = Registry.CurrentUser.OpenSubKey(account, true)) key.DeleteValue("New Signature", false);
 
-                    var sync = stage.Controller.SyncAsync(false);
-                    Desk.Until(() => sync.IsCompleted, "Abgleich");
+                    Desk.Wait(stage.Controller.SyncAsync(false));
 
                     var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Microsoft", "Signatures");
                     Assert.Contains("<b>Anna Berger</b>", File.ReadAllText(Path.Combine(folder, "Firma Beispiel.htm")));
