@@ -61,6 +61,7 @@ namespace OutlookHost
                     Command("Weiterleiten", () => First()?.Forward()?.Display()),
                     Command("Löschen", () => Selected().ForEach(i => i.Delete())),
                     MoveButton(),
+                    Command("Senden/Empfangen", () => Program.App.Session.SendAndReceive(true)),
                 })));
                 Redraw(true);
                 _poll.Start();

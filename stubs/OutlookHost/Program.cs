@@ -11,6 +11,7 @@ using EvlaRio.Outlook;
 using Microsoft.Office.Core;
 using Microsoft.Office.Interop.Outlook;
 using Microsoft.Win32;
+using Newtonsoft.Json.Linq;
 using OutlookStandIn;
 
 namespace OutlookHost
@@ -36,24 +37,36 @@ namespace OutlookHost
             if (profile == null || account == null || smtp == null || smtp.LastIndexOf(':') < 1)
             {
                 Console.Error.WriteLine("Aufruf: mono OutlookHost.exe --profile <Ordner> --account <Adresse> [--name <Anzeigename>] " +
-                                        "[--eml <Ordner mit .eml-Dateien>] --smtp <Host:Port>");
+                                        "[--eml <Ordner mit .eml-Dateien>] --smtp <Host:Port> [--receive <Adresse des Mailservers>]");
                 return 2;
             }
             options.TryGetValue("--name", out var name);
             options.TryGetValue("--eml", out var eml);
+            options.TryGetValue("--receive", out var receive);
 
             System.Windows.Forms.Application.EnableVisualStyles();
-            Load(profile, account, name, eml, smtp);
+            Load(profile, account, name, eml, smtp, receive);
             System.Windows.Forms.Application.Run(new ExplorerForm());
             return 0;
         }
 
         /// <summary>Opens the mailbox, writes the profile and loads the add-in; Startup follows once the message loop runs.</summary>
-        internal static void Load(string profile, string account, string name, string eml, string smtp)
+        internal static void Load(string profile, string account, string name, string eml, string smtp, string receive)
         {
             Loaded.Clear();
             App = new OutlookApplication(Path.GetFullPath(profile), account, name ?? account);
-            if (App.IsFirstStart && eml != null) Import((OutlookFolder)App.Session.Mailbox.GetRootFolder(), Path.GetFullPath(eml));
+            var received = Path.Combine(profile, account + ".received");
+            if (App.IsFirstStart)
+            {
+                File.Delete(received);
+                if (eml != null) Import((OutlookFolder)App.Session.Mailbox.GetRootFolder(), Path.GetFullPath(eml));
+            }
+            if (receive != null)
+            {
+                App.SendAndReceiveRequested += () => Receive(receive, account, received);
+                try { Receive(receive, account, received); }
+                catch (System.Net.WebException e) { Console.Error.WriteLine("Senden/Empfangen: " + e.Message); }
+            }
             using (var key = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Office\16.0\Outlook\Profiles\" +
                                                                App.Session.CurrentProfileName + @"\9375CFF0413111d3B88A00104B2A6676\00000001"))
             {
@@ -100,41 +113,81 @@ namespace OutlookHost
         {
             foreach (var file in Directory.GetFiles(dir, "*.eml", SearchOption.AllDirectories).OrderBy(f => f, StringComparer.Ordinal))
             {
-                var folder = root;
-                foreach (var part in Path.GetDirectoryName(file).Substring(dir.Length).Split(new[] { '/', '\\' }, StringSplitOptions.RemoveEmptyEntries))
-                {
-                    folder = folder.Children.FirstOrDefault(f => f.Name == part) ?? (OutlookFolder)folder.Folders.Add(part);
-                }
-                var message = MsgReader.Mime.Message.Load(new FileInfo(file));
-                var headers = message.Headers;
-                var mail = (OutlookMail)folder.Items.Add(OlItemType.olMailItem);
-                mail.SenderEmailAddress = headers.From?.Address;
-                mail.SenderName = string.IsNullOrEmpty(headers.From?.DisplayName) ? headers.From?.Address : headers.From.DisplayName;
-                mail.SenderEmailType = "SMTP";
-                string Names(IEnumerable<MsgReader.Mime.Header.RfcMailAddress> list) =>
-                    string.Join("; ", list.Select(a => string.IsNullOrEmpty(a.DisplayName) ? a.Address : a.DisplayName + " <" + a.Address + ">"));
-                mail.To = Names(headers.To);
-                mail.CC = Names(headers.Cc);
-                mail.Subject = headers.Subject;
-                mail.SentOn = mail.ReceivedTime = headers.DateSent.LocalDateTime;
-                mail.Sent = true;
-                if (message.HtmlBody != null) mail.HTMLBody = message.HtmlBody.GetBodyAsText();
-                else
-                {
-                    mail.Body = message.TextBody?.GetBodyAsText() ?? "";
-                    mail.BodyFormat = OlBodyFormat.olFormatPlain;
-                }
-                foreach (var attachment in message.Attachments)
-                {
-                    var added = mail.AddAttachment(attachment.FileName, attachment.Body);
-                    if (!string.IsNullOrEmpty(attachment.ContentId)) added.PropertyAccessor.SetProperty(Prop + "0x3712001F", attachment.ContentId);
-                }
-                var raw = File.ReadAllText(file).Replace("\r\n", "\n");
-                var end = raw.IndexOf("\n\n", StringComparison.Ordinal);
-                mail.PropertyAccessor.SetProperty(Prop + "0x007D001F", (end < 0 ? raw : raw.Substring(0, end + 1)).Replace("\n", "\r\n"));
-                if (!string.IsNullOrEmpty(headers.MessageId)) mail.PropertyAccessor.SetProperty(Prop + "0x1035001F", "<" + headers.MessageId.Trim('<', '>') + ">");
-                mail.Save();
+                Deliver(FolderAt(root, Path.GetDirectoryName(file).Substring(dir.Length)), File.ReadAllBytes(file));
             }
+        }
+
+        /// <summary>
+        /// Outlook's Send/Receive: brings the mailbox in line with what the mail server shows for the account. A group
+        /// mailbox that is no longer shown leaves „Shared“ (and forgets its mails); each mail on the server arrives once.
+        /// </summary>
+        private static void Receive(string server, string account, string receivedFile)
+        {
+            JObject answer;
+            using (var web = new System.Net.WebClient { Encoding = Encoding.UTF8 })
+                answer = JObject.Parse(web.DownloadString(server.TrimEnd('/') + "/mail/" + Uri.EscapeDataString(account)));
+            var root = (OutlookFolder)App.Session.Mailbox.GetRootFolder();
+            var received = new HashSet<string>(File.Exists(receivedFile) ? File.ReadAllLines(receivedFile) : new string[0]);
+            var shown = answer["shared"].Select(a => (string)a).ToList();
+            var shared = root.Children.FirstOrDefault(f => f.Name == "Shared");
+            foreach (var group in shared?.Children.Where(g => !shown.Contains(g.Name, StringComparer.OrdinalIgnoreCase)).ToList() ?? new List<OutlookFolder>())
+            {
+                var current = App.Explorer.CurrentFolder.FolderPath;
+                if (current == group.FolderPath || current.StartsWith(group.FolderPath + @"\")) App.Explorer.CurrentFolder = App.Session.GetDefaultFolder(OlDefaultFolders.olFolderInbox);
+                group.Delete();
+                received.RemoveWhere(id => id.StartsWith(group.Name + "/", StringComparison.OrdinalIgnoreCase));
+            }
+            if (shared != null && shared.Children.Count == 0) shared.Delete();
+            foreach (var mail in answer["mails"].Where(m => received.Add((string)m["id"])))
+            {
+                Deliver(FolderAt(root, (string)mail["folder"]), Convert.FromBase64String((string)mail["eml"]));
+            }
+            File.WriteAllLines(receivedFile, received);
+        }
+
+        /// <summary>The folder at a path below <paramref name="root"/> ('/' or '\\' between the names), created where missing.</summary>
+        private static OutlookFolder FolderAt(OutlookFolder root, string path)
+        {
+            var folder = root;
+            foreach (var part in path.Split(new[] { '/', '\\' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                folder = folder.Children.FirstOrDefault(f => f.Name == part) ?? (OutlookFolder)folder.Folders.Add(part);
+            }
+            return folder;
+        }
+
+        /// <summary>Files one received message (.eml) into <paramref name="folder"/>, with its internet headers and Message-ID.</summary>
+        private static void Deliver(OutlookFolder folder, byte[] eml)
+        {
+            var message = new MsgReader.Mime.Message(eml);
+            var headers = message.Headers;
+            var mail = (OutlookMail)folder.Items.Add(OlItemType.olMailItem);
+            mail.SenderEmailAddress = headers.From?.Address;
+            mail.SenderName = string.IsNullOrEmpty(headers.From?.DisplayName) ? headers.From?.Address : headers.From.DisplayName;
+            mail.SenderEmailType = "SMTP";
+            string Names(IEnumerable<MsgReader.Mime.Header.RfcMailAddress> list) =>
+                string.Join("; ", list.Select(a => string.IsNullOrEmpty(a.DisplayName) ? a.Address : a.DisplayName + " <" + a.Address + ">"));
+            mail.To = Names(headers.To);
+            mail.CC = Names(headers.Cc);
+            mail.Subject = headers.Subject;
+            mail.SentOn = mail.ReceivedTime = headers.DateSent.LocalDateTime;
+            mail.Sent = true;
+            if (message.HtmlBody != null) mail.HTMLBody = message.HtmlBody.GetBodyAsText();
+            else
+            {
+                mail.Body = message.TextBody?.GetBodyAsText() ?? "";
+                mail.BodyFormat = OlBodyFormat.olFormatPlain;
+            }
+            foreach (var attachment in message.Attachments)
+            {
+                var added = mail.AddAttachment(attachment.FileName, attachment.Body);
+                if (!string.IsNullOrEmpty(attachment.ContentId)) added.PropertyAccessor.SetProperty(Prop + "0x3712001F", attachment.ContentId);
+            }
+            var raw = Encoding.UTF8.GetString(eml).Replace("\r\n", "\n");
+            var end = raw.IndexOf("\n\n", StringComparison.Ordinal);
+            mail.PropertyAccessor.SetProperty(Prop + "0x007D001F", (end < 0 ? raw : raw.Substring(0, end + 1)).Replace("\n", "\r\n"));
+            if (!string.IsNullOrEmpty(headers.MessageId)) mail.PropertyAccessor.SetProperty(Prop + "0x1035001F", "<" + headers.MessageId.Trim('<', '>') + ">");
+            mail.Save();
         }
 
         /// <summary>Hands a sent mail to the company mail server, with the internet headers the add-in set.</summary>

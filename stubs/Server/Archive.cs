@@ -11,6 +11,8 @@ namespace EvlaRio.Server
 {
     internal sealed partial class Portal
     {
+        private const string RestoreFolder = "Aus dem GoBD-Archiv";
+
         private object Archive(Call c)
         {
             var me = c.Me;
@@ -51,13 +53,14 @@ namespace EvlaRio.Server
             {
                 var ids = c.Body<JObject>()["ids"]?.ToObject<List<long>>() ?? new List<long>();
                 var chosen = ids.Select(id => Find(all, id.ToString())).ToList();
+                // Zurück ins Postfach des Nutzers auf dem Mailserver; Outlook holt sie beim nächsten Senden/Empfangen.
                 foreach (var x in chosen)
                 {
-                    var target = _store.PathOf("restored/" + x.Entry.Mailbox.ToLowerInvariant() + "/" + x.Entry.Id + ".eml");
+                    var target = _store.PathOf("mailboxes/" + me.Address.ToLowerInvariant() + "/" + RestoreFolder + "/" + x.Entry.Id + ".eml");
                     Directory.CreateDirectory(Path.GetDirectoryName(target));
                     File.Copy(_store.PathOf(x.Entry.File), target, true);
                 }
-                return new ArchiveRestoreResult { Restored = chosen.Count, Folder = "Wiederhergestellt" };
+                return new ArchiveRestoreResult { Restored = chosen.Count, Folder = RestoreFolder };
             }
             var one = c.Api.Length >= 2 ? Find(all, c.Api[1]) : null;
             if (Is(c, "GET archive/*"))

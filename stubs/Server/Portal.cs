@@ -1,4 +1,5 @@
-// Stand-in for the provider's customer portal: the JSON API (API.md) over HTTP on 127.0.0.1, and the add-in's update files.
+// Stand-in for the provider's customer portal: the JSON API (API.md) over HTTP on 127.0.0.1, the add-in's update files,
+// and what Outlook's Send/Receive fetches from the mail server.
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
@@ -185,6 +186,7 @@ namespace EvlaRio.Server
             if (p[0] == "addin" && c.Method == "GET") return AddinFile(p);
             if (p[0] == "portal" && p.Length == 2 && p[1] == "login") return Login(c.Query["ticket"]);
             if (p[0] == "s" && p.Length == 2) return Download(c, p[1]);
+            if (p[0] == "mail" && p.Length == 2 && c.Method == "GET") return Mail(_store.Find(p[1]) ?? throw new Refused(404, "Unbekanntes Postfach."));
             if (p.Length < 4 || p[0] != "api" || p[1] != "v1" || p[2] != "portal") throw new Refused(404, "Unbekannte Adresse.");
 
             if (Is(c, "POST addin/register")) return Register(c);
@@ -374,6 +376,33 @@ namespace EvlaRio.Server
 
         private List<SharedMailbox> Shared(Mailbox me)
             => Groups(me).Select(g => new SharedMailbox { Address = g.Address, Name = g.Name, Enabled = me.Shown.Any(x => Same(x, g.Address)) }).ToList();
+
+        /// <summary>
+        /// Was Outlooks Senden/Empfangen beim Mailserver abholt: die eingeblendeten Gruppenpostfächer und die Mails in
+        /// <c>mailboxes/</c> des eigenen Postfachs und dieser Gruppenpostfächer, letztere unter „Shared/&lt;Adresse&gt;“.
+        /// </summary>
+        private object Mail(Mailbox me)
+        {
+            var shown = Groups(me).Where(g => me.Shown.Any(x => Same(x, g.Address))).Select(g => g.Address.ToLowerInvariant()).ToList();
+            var root = _store.PathOf("mailboxes");
+            var mails = new List<object>();
+            foreach (var box in shown.Prepend(me.Address.ToLowerInvariant()))
+            {
+                var dir = Path.Combine(root, box);
+                if (!Directory.Exists(dir)) continue;
+                foreach (var file in Directory.GetFiles(dir, "*.eml", SearchOption.AllDirectories).OrderBy(f => f, StringComparer.Ordinal))
+                {
+                    var folder = Path.GetDirectoryName(file).Substring(dir.Length).Trim(Path.DirectorySeparatorChar).Replace(Path.DirectorySeparatorChar, '/');
+                    mails.Add(new
+                    {
+                        id = file.Substring(root.Length + 1).Replace(Path.DirectorySeparatorChar, '/'),
+                        folder = shown.Contains(box) ? "Shared/" + box + "/" + folder : folder,
+                        eml = Convert.ToBase64String(File.ReadAllBytes(file)),
+                    });
+                }
+            }
+            return new { shared = shown, mails };
+        }
 
         // ---- Kalender und Kontakte -----------------------------------------
 

@@ -140,9 +140,8 @@ namespace EvlaRio.Tests.Jobs
 
                     list.Items[0].Checked = true;
                     Desk.Click(form, "Wiederherstellen");
-                    var restored = Path.Combine(stage.Portal.Data, "restored", Portal.Anna, "2.eml");
-                    Desk.Until(() => File.Exists(restored), "wiederhergestellt");
-                    Assert.Contains("Subject: Angebot 2026-117", File.ReadAllText(restored));
+                    var root = (OutlookFolder)stage.App.Session.Mailbox.GetRootFolder();
+                    Desk.Until(() => root.Children.Any(f => f.Name == "Aus dem GoBD-Archiv" && f.Contents.Single().Subject == "Angebot 2026-117"), "wiederhergestellt");
                 }
             });
         }

@@ -49,6 +49,7 @@ namespace EvlaRio.Tests.Jobs
             {
                 using (var stage = new Stage())
                 {
+                    ShowGroup(stage);
                     var inbox = stage.Folder(Group + "Posteingang");
                     stage.App.Explorer.CurrentFolder = inbox;
                     var mail = Mail(inbox, "Liefertermin Bestellung 4711");
@@ -72,6 +73,7 @@ namespace EvlaRio.Tests.Jobs
             {
                 using (var stage = new Stage())
                 {
+                    ShowGroup(stage);
                     var inbox = stage.Folder(Group + "Posteingang");
                     stage.App.Explorer.CurrentFolder = inbox;
                     Mail(inbox, "Liefertermin Bestellung 4711").Delete();
@@ -162,6 +164,13 @@ namespace EvlaRio.Tests.Jobs
                     Assert.Equal(FollowupTimes.ToUnix(DateTime.Today.AddDays(1).AddHours(8)), followup.Due);
                 }
             });
+        }
+
+        /// <summary>The group mailbox shown on the portal, and Outlook's Send/Receive that brings it in.</summary>
+        private static void ShowGroup(Stage stage)
+        {
+            using (var anna = stage.Portal.As()) anna.SaveSharedAsync(new[] { "info@firma-beispiel.de" }).Wait();
+            stage.App.Session.SendAndReceive(false);
         }
 
         private static OutlookMail Mail(OutlookFolder folder, string subject) =>

@@ -96,7 +96,7 @@ namespace EvlaRio.Tests.Jobs
                 }
             }
             settings.Save(Settings);
-            Host.Load(Path.Combine(folder, "profile"), account, null, Path.Combine(Root, "stubs", "OutlookHost", "seed"), "127.0.0.1:" + Portal.Smtp);
+            Host.Load(Path.Combine(folder, "profile"), account, null, Path.Combine(Root, "stubs", "OutlookHost", "seed"), "127.0.0.1:" + Portal.Smtp, Portal.Url);
             Host.AddIn.ThisAddIn_Startup(Host.AddIn, EventArgs.Empty);
         }
 

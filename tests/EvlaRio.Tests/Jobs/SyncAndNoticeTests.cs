@@ -93,14 +93,22 @@ namespace EvlaRio.Tests.Jobs
             {
                 using (var stage = new Stage())
                 {
-                    stage.Click("Shared");
-                    var form = Desk.Open<SharedMailboxesForm>();
-                    var save = Desk.Find<Button>(form, "Speichern");
-                    Desk.Until(() => save.Enabled, "Liste geladen");
-                    Desk.Find<CheckBox>(form, "Info-Postfach <" + Info + ">").Checked = true;
-                    save.PerformClick();
-                    Desk.Until(() => form.IsDisposed, "Liste gespeichert");
-                    Assert.True(stage.Portal.As().SharedAsync().Result.Single(m => m.Address == Info).Enabled);
+                    var root = (OutlookFolder)stage.App.Session.Mailbox.GetRootFolder();
+                    Assert.DoesNotContain(root.Children, f => f.Name == "Shared");
+                    foreach (var shown in new[] { true, false })
+                    {
+                        stage.Click("Shared");
+                        var form = Desk.Open<SharedMailboxesForm>();
+                        var save = Desk.Find<Button>(form, "Speichern");
+                        Desk.Until(() => save.Enabled, "Liste geladen");
+                        Desk.Find<CheckBox>(form, "Info-Postfach <" + Info + ">").Checked = shown;
+                        save.PerformClick();
+                        Desk.Until(() => form.IsDisposed, "Liste gespeichert");
+                        Assert.Equal(shown, stage.Portal.As().SharedAsync().Result.Single(m => m.Address == Info).Enabled);
+                        // Senden/Empfangen, which the add-in asks for, brings the folder tree in line.
+                        if (shown) Assert.Contains(stage.Folder(@"Shared\" + Info + @"\Posteingang").Contents, i => i.Subject == "Liefertermin Bestellung 4711");
+                        else Assert.DoesNotContain(root.Children, f => f.Name == "Shared");
+                    }
                 }
             });
         }
