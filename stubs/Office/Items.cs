@@ -5,6 +5,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Runtime.InteropServices;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Text.RegularExpressions;
 using Microsoft.Office.Interop.Outlook;
@@ -330,6 +331,12 @@ namespace OutlookStandIn
 
         private static bool Same(string a, string b) => string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
 
+        private static bool Resolves(string address)
+        {
+            try { return new System.Net.Mail.MailAddress(address).Address == address; }
+            catch (System.Exception e) when (e is FormatException || e is ArgumentException) { return false; }
+        }
+
         /// <summary>
         /// Raises ItemSend (a cancel throws, as Outlook does), hands the sent copy to the host's transport, files it
         /// under „Gesendete Elemente“, removes the draft and closes its inspectors.
@@ -339,6 +346,9 @@ namespace OutlookStandIn
             var app = App ?? throw Err.Fail("Kein Outlook.");
             if (Sent) throw Err.Fail("Die Nachricht wurde bereits gesendet.");
             if (Recips.Count == 0) throw Err.Fail("Im Feld „An“, „Cc“ oder „Bcc“ muss mindestens ein Name stehen.");
+            // Outlook resolves the recipients before ItemSend; a name that is no address stops the send.
+            if (Recips.Any(r => !Resolves(r.Address)))
+                throw new COMException("Outlook erkennt mindestens einen Namen nicht.", unchecked((int)0x80040700));
             if (app.CancelSend(this)) throw Err.Fail("Der Vorgang wurde abgebrochen.");
             var account = app.Session.Account;
             var copy = (OutlookMail)Copy();
@@ -442,14 +452,14 @@ namespace OutlookStandIn
     [Serializable]
     public sealed class OutlookContact : OutlookItem, ContactItem
     {
-        private string _first = "", _last = "";
+        private string _first = "", _last = "", _full = "";
 
         public OutlookContact() : base("IPM.Contact") { }
 
         protected override OlDefaultFolders Home => OlDefaultFolders.olFolderContacts;
 
-        /// <summary>Follows first and last name whenever one of them is set.</summary>
-        public string FullName { get; set; } = "";
+        /// <summary>Follows first and last name whenever one of them is set; the Subject follows it.</summary>
+        public string FullName { get => _full; set { _full = value ?? ""; Subject = _full; } }
         public string FirstName { get => _first; set { _first = value ?? ""; FullName = (_first + " " + _last).Trim(); } }
         public string LastName { get => _last; set { _last = value ?? ""; FullName = (_first + " " + _last).Trim(); } }
         public string CompanyName { get; set; } = "";

@@ -54,11 +54,13 @@ namespace OutlookHost
                 var items = new RibbonItems(() => _explorer);
                 Controls.Add(new RibbonView("Microsoft.Outlook.Explorer", items, ("TabMail", "Start", () => new ToolStripItem[]
                 {
-                    Command("Neue E-Mail", () => ((MailItem)Program.App.CreateItem(OlItemType.olMailItem)).Display()),
+                    Command("Neue E-Mail", () => Program.Sign((MailItem)Program.App.CreateItem(OlItemType.olMailItem), false).Display()),
+                    Command("Neuer Termin", () => New(OlItemType.olAppointmentItem, OlDefaultFolders.olFolderCalendar)),
+                    Command("Neuer Kontakt", () => New(OlItemType.olContactItem, OlDefaultFolders.olFolderContacts)),
                     Command("Öffnen", () => Selected().ForEach(i => i.Display())),
-                    Command("Antworten", () => First()?.Reply()?.Display()),
-                    Command("Allen antworten", () => First()?.ReplyAll()?.Display()),
-                    Command("Weiterleiten", () => First()?.Forward()?.Display()),
+                    Command("Antworten", () => Program.Sign(First()?.Reply(), true)?.Display()),
+                    Command("Allen antworten", () => Program.Sign(First()?.ReplyAll(), true)?.Display()),
+                    Command("Weiterleiten", () => Program.Sign(First()?.Forward(), true)?.Display()),
                     Command("Löschen", () => Selected().ForEach(i => i.Delete())),
                     MoveButton(),
                     Command("Senden/Empfangen", () => Program.App.Session.SendAndReceive(true)),
@@ -87,6 +89,13 @@ namespace OutlookHost
                 }
             };
             return move;
+        }
+
+        /// <summary>A new item in the open folder when it holds that kind, else in the default folder, as Outlook does.</summary>
+        private void New(OlItemType type, OlDefaultFolders home)
+        {
+            var folder = _explorer.CurrentFolder.DefaultItemType == type ? _explorer.CurrentFolder : Program.App.Session.GetDefaultFolder(home);
+            ((OutlookItem)folder.Items.Add(type)).Display();
         }
 
         private List<OutlookItem> Selected() => _list.SelectedItems.Cast<ListViewItem>().Select(i => (OutlookItem)i.Tag).ToList();

@@ -155,12 +155,19 @@ namespace OutlookHost
             }
             _syncing = false;
             if (_mail == null) return;
-            var attachments = _mail.Attachments.Cast<Microsoft.Office.Interop.Outlook.Attachment>().ToList();
+            var attachments = _mail.Attachments.Cast<Microsoft.Office.Interop.Outlook.Attachment>().Where(a => !Hidden(a)).ToList();
             var state = string.Join("\n", attachments.Select(a => a.DisplayName + a.Size));
             if (state == _attachmentState) return;
             _attachmentState = state;
             _attachments.Items.Clear();
             _attachments.Items.AddRange(attachments.Cast<object>().ToArray());
+        }
+
+        // Inline pictures, such as the signature's logo, are hidden attachments, which Outlook does not list.
+        private static bool Hidden(Microsoft.Office.Interop.Outlook.Attachment attachment)
+        {
+            try { return attachment.PropertyAccessor.GetProperty("http://schemas.microsoft.com/mapi/proptag/0x7FFE000B") is true; }
+            catch (COMException) { return false; }
         }
 
         private void Attach()
@@ -177,7 +184,7 @@ namespace OutlookHost
             {
                 _mail.Send();
             }
-            catch (COMException) when (_mail.Recipients.Count > 0)
+            catch (COMException e) when (_mail.Recipients.Count > 0 && e.ErrorCode == unchecked((int)0x80004005))
             {
                 // ItemSend was cancelled: the window stays open, as in Outlook.
             }

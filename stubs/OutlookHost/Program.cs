@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net.Mail;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using System.Xml.Linq;
 using EvlaRio.Outlook;
@@ -67,18 +68,54 @@ namespace OutlookHost
                 try { Receive(receive, account, received); }
                 catch (System.Net.WebException e) { Console.Error.WriteLine("Senden/Empfangen: " + e.Message); }
             }
-            using (var key = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Office\16.0\Outlook\Profiles\" +
-                                                               App.Session.CurrentProfileName + @"\9375CFF0413111d3B88A00104B2A6676\00000001"))
+            using (var key = Registry.CurrentUser.CreateSubKey(AccountKey))
             {
                 key.SetValue("Email", Encoding.Unicode.GetBytes(account + "\0"), RegistryValueKind.Binary);
             }
             App.Transport = mail => Send(mail, smtp, account);
 
+
             Panes = new TaskPanes();
             AddIn = new ThisAddIn { Application = App, CustomTaskPanes = Panes };
             Globals.ThisAddIn = AddIn;
             Ribbon = AddIn.CreateRibbonExtensibilityObject();
-            App.Displayed += inspector => new InspectorForm(inspector).Show();
+            App.Displayed += inspector => (inspector.CurrentItem is OutlookMail ? (Form)new InspectorForm(inspector) : new ItemForm(inspector)).Show();
+        }
+
+        private static string AccountKey => @"Software\Microsoft\Office\16.0\Outlook\Profiles\" + App.Session.CurrentProfileName +
+                                            @"\9375CFF0413111d3B88A00104B2A6676\00000001";
+
+        /// <summary>
+        /// What Outlook puts into a new mail (<paramref name="reply"/>: a reply or forward): the account's default signature
+        /// („New Signature“ or „Reply-Forward Signature“ in the profile) from the Signatures folder, its pictures inline.
+        /// </summary>
+        internal static MailItem Sign(MailItem mail, bool reply)
+        {
+            string name;
+            using (var key = Registry.CurrentUser.OpenSubKey(AccountKey))
+                name = key?.GetValue(reply ? "Reply-Forward Signature" : "New Signature") is byte[] value ? Encoding.Unicode.GetString(value).TrimEnd('\0') : null;
+            var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Microsoft", "Signatures");
+            var html = mail?.BodyFormat == OlBodyFormat.olFormatHTML;
+            var file = Path.Combine(folder, name + (html ? ".htm" : ".txt"));
+            if (mail == null || string.IsNullOrEmpty(name) || !File.Exists(file)) return mail;
+            if (!html)
+            {
+                mail.Body = "\r\n\r\n" + File.ReadAllText(file) + mail.Body;
+                return mail;
+            }
+            var body = Regex.Match(File.ReadAllText(file), @"<body[^>]*>([\s\S]*)</body>", RegexOptions.IgnoreCase);
+            var signature = Regex.Replace(body.Groups[1].Value, "src=\"([^\":]+)\"", m =>
+            {
+                var picture = Path.Combine(folder, Uri.UnescapeDataString(m.Groups[1].Value));
+                if (!File.Exists(picture)) return m.Value;
+                var cid = Guid.NewGuid().ToString("N") + "@" + Path.GetFileName(picture);
+                var attachment = ((OutlookMail)mail).AddAttachment(Path.GetFileName(picture), File.ReadAllBytes(picture));
+                attachment.PropertyAccessor.SetProperty(Prop + "0x3712001F", cid);
+                attachment.PropertyAccessor.SetProperty(Prop + "0x7FFE000B", true);
+                return "src=\"cid:" + cid + "\"";
+            });
+            mail.HTMLBody = new Regex("<body[^>]*>", RegexOptions.IgnoreCase).Replace(mail.HTMLBody, m => m.Value + "<p></p>" + signature, 1);
+            return mail;
         }
 
         /// <summary>The add-in's customUI for one ribbon ID, asked for once as Office does; its onLoad gets the IRibbonUI.</summary>
