@@ -74,6 +74,16 @@ namespace OutlookHost
             }
             App.Transport = mail => Send(mail, smtp, account);
 
+            // The setup's part: the deployment manifest of the loaded add-in in its install folder, which the update reads.
+            var manifest = Path.Combine(AddinUpdater.InstallDirectory, "EvlaRio.Outlook.vsto");
+            if (!File.Exists(manifest))
+            {
+                XNamespace v1 = "urn:schemas-microsoft-com:asm.v1";
+                Directory.CreateDirectory(AddinUpdater.InstallDirectory);
+                new XDocument(new XElement(v1 + "assembly", new XAttribute("manifestVersion", "1.0"),
+                    new XElement(v1 + "assemblyIdentity", new XAttribute("name", "EvlaRio.Outlook.vsto"),
+                        new XAttribute("version", AddinController.RunningVersion)))).Save(manifest);
+            }
 
             Panes = new TaskPanes();
             AddIn = new ThisAddIn { Application = App, CustomTaskPanes = Panes };

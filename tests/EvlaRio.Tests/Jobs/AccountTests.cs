@@ -127,10 +127,9 @@ namespace EvlaRio.Tests.Jobs
             {
                 using (var stage = new Stage())
                 {
-                    // Installed by the setup: version 1.0.0.0; the portal publishes 1.0.1.0.
+                    // Installed by the setup (Outlook's stand-in plays its part): version 1.0.0.0; the portal publishes 1.0.1.0.
                     var manifest = Path.Combine(AddinUpdater.InstallDirectory, "EvlaRio.Outlook.vsto");
-                    Directory.CreateDirectory(AddinUpdater.InstallDirectory);
-                    File.WriteAllText(manifest, File.ReadAllText(Path.Combine(stage.Portal.Data, "addin", "EvlaRio.Outlook.vsto")).Replace("1.0.1.0", "1.0.0.0"));
+                    Assert.Equal(new Version(1, 0, 0, 0), Core.Update.AddinUpdate.ManifestVersion(File.ReadAllText(manifest)));
 
                     stage.Click("Settings");
                     var form = Desk.Open<SettingsForm>();
