@@ -216,13 +216,60 @@ namespace OutlookStandIn
             }
         }
 
-        private static string TextOf(string html)
+        /// <summary>
+        /// What Outlook's mail editor does with the user's typing: in an HTML mail the part of the text that changed is
+        /// replaced in the HTML where it stands (HTML-encoded, line breaks as &lt;br&gt;), so pictures and links stay.
+        /// </summary>
+        public void Edit(string text, int caret)
         {
-            var text = Regex.Replace(html, @"<(style|script|head)\b[\s\S]*?</\1>", "", RegexOptions.IgnoreCase);
-            text = Regex.Replace(text, @"\s*\r?\n\s*", " ");
-            text = Regex.Replace(text, @"<br\s*/?>|</p>|</div>|</tr>|</h\d>", "\r\n", RegexOptions.IgnoreCase);
-            text = Regex.Replace(text, "<[^>]*>", "");
-            return WebUtility.HtmlDecode(text).Trim();
+            string Lines(string part) => part.Replace("\r\n", "\n").Replace("\n", "\r\n");
+            text = text ?? "";
+            var head = Lines(text.Substring(0, Math.Min(caret, text.Length)));
+            text = head + Lines(text.Substring(Math.Min(caret, text.Length)));
+            if (_html == null)
+            {
+                Body = text;
+                return;
+            }
+            var old = base.Body;
+            var map = TextMap(_html);
+            int start = 0, end = 0;
+            // The change ends at the caret: the unchanged end is matched up to it, then the unchanged start.
+            while (end < old.Length && end < text.Length - head.Length && old[old.Length - 1 - end] == text[text.Length - 1 - end]) end++;
+            while (start < old.Length - end && start < text.Length - end && old[start] == text[start]) start++;
+            var body = Regex.Match(_html, "<body[^>]*>", RegexOptions.IgnoreCase);
+            var from = start < old.Length - end ? map[start].start
+                : start > 0 ? map[start - 1].end
+                : Math.Min(body.Success ? body.Index + body.Length : 0, map.Count > 0 ? map[0].start : _html.Length);
+            var to = start < old.Length - end ? map[old.Length - end - 1].end : from;
+            var typed = WebUtility.HtmlEncode(text.Substring(start, text.Length - start - end)).Replace("\r\n", "<br>");
+            HTMLBody = _html.Substring(0, from) + typed + _html.Substring(to);
+        }
+
+        private static string TextOf(string html) => new string(TextMap(html).Select(x => x.c).ToArray());
+
+        private static readonly Regex Piece = new Regex(@"\G(?:<(style|script|head)\b[\s\S]*?</\1>|(<(?:br\s*/?|/p|/div|/tr|/h\d)>)|<[^>]*>" +
+                                                         @"|(\s*\r?\n\s*)|(&(?:#\d+|#x[0-9a-f]+|[a-z][a-z0-9]*);)|[\s\S])", RegexOptions.IgnoreCase);
+
+        /// <summary>The text of HTML with the span of HTML that each character comes from: br and block ends are line breaks, tags go, entities are decoded.</summary>
+        private static List<(char c, int start, int end)> TextMap(string html)
+        {
+            var map = new List<(char c, int start, int end)>();
+            for (var at = 0; at < html.Length;)
+            {
+                var m = Piece.Match(html, at);
+                var end = m.Index + m.Length;
+                var text = m.Groups[2].Success ? "\r\n" : m.Groups[3].Success ? " " : m.Groups[4].Success ? WebUtility.HtmlDecode(m.Value)
+                    : m.Length > 1 ? "" : m.Value;
+                if (m.Groups[4].Success && text == m.Value)
+                {
+                    text = "&";
+                    end = at + 1;
+                }
+                foreach (var c in text) map.Add((c, at, end));
+                at = end;
+            }
+            return map;
         }
 
         public Recipients Recipients => new RecipientList(this);

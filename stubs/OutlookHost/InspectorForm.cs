@@ -62,7 +62,8 @@ namespace OutlookHost
             }
             Row("Betreff", Bind(() => _item.Subject, compose ? v => _item.Subject = v : (Action<string>)null));
             if (_mail != null) Row("Anlagen", _attachments);
-            var body = Bind(() => _item.Body, compose ? v => _item.Body = v : (Action<string>)null);
+            TextBox body = null;
+            body = Bind(() => _item.Body, compose ? v => _mail.Edit(v, body.SelectionStart) : (Action<string>)null);
             body.Multiline = true;
             body.ScrollBars = ScrollBars.Vertical;
             body.Dock = DockStyle.Fill;

@@ -257,7 +257,17 @@ namespace OutlookHost
                 message.Body = message.IsBodyHtml ? mail.HTMLBody : mail.Body;
                 foreach (OutlookAttachment a in mail.Attachments)
                 {
-                    message.Attachments.Add(new System.Net.Mail.Attachment(new MemoryStream(a.Data), a.FileName));
+                    var attachment = new System.Net.Mail.Attachment(new MemoryStream(a.Data), a.FileName, System.Web.MimeMapping.GetMimeMapping(a.FileName));
+                    // A picture of the HTML (one with a content id) goes out inline with that id, as Outlook sends it.
+                    try
+                    {
+                        attachment.ContentId = (string)a.PropertyAccessor.GetProperty(Prop + "0x3712001F");
+                        attachment.ContentDisposition.Inline = true;
+                    }
+                    catch (System.Runtime.InteropServices.COMException)
+                    {
+                    }
+                    message.Attachments.Add(attachment);
                 }
                 if (mail.MessageId != null) message.Headers.Add("Message-ID", mail.MessageId);
                 foreach (var header in mail.InternetHeaders()) message.Headers.Add(header.Key, header.Value);

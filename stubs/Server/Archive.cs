@@ -53,10 +53,10 @@ namespace EvlaRio.Server
             {
                 var ids = c.Body<JObject>()["ids"]?.ToObject<List<long>>() ?? new List<long>();
                 var chosen = ids.Select(id => Find(all, id.ToString())).ToList();
-                // Zurück ins Postfach des Nutzers auf dem Mailserver; Outlook holt sie beim nächsten Senden/Empfangen.
+                // Zurück ins Postfach des Nutzers auf dem Mailserver, jedes Mal als neue Mail; Outlook holt sie beim nächsten Senden/Empfangen.
                 foreach (var x in chosen)
                 {
-                    var target = _store.PathOf("mailboxes/" + me.Address.ToLowerInvariant() + "/" + RestoreFolder + "/" + x.Entry.Id + ".eml");
+                    var target = _store.PathOf("mailboxes/" + me.Address.ToLowerInvariant() + "/" + RestoreFolder + "/" + x.Entry.Id + "-" + Guid.NewGuid().ToString("N") + ".eml");
                     Directory.CreateDirectory(Path.GetDirectoryName(target));
                     File.Copy(_store.PathOf(x.Entry.File), target, true);
                 }
