@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -82,6 +83,32 @@ namespace EvlaRio.Tests
             }
             finally
             {
+                File.Delete(path);
+            }
+        }
+
+        [Fact]
+        public void DownloadStalledAfterTheHeadersTimesOut()
+        {
+            var server = new TcpListener(IPAddress.Loopback, 0);
+            server.Start();
+            var path = Path.GetTempFileName();
+            try
+            {
+                using (var client = new ApiClient("http://127.0.0.1:" + ((IPEndPoint)server.LocalEndpoint).Port, "t", timeout: TimeSpan.FromSeconds(1)))
+                {
+                    var download = client.CloudDownloadAsync(7, path);
+                    using (var socket = server.AcceptSocket())
+                    {
+                        socket.Send(Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 100\r\n\r\nerste Bytes"));
+                        Assert.Same(download, Task.WhenAny(download, Task.Delay(10000)).Result);
+                        Assert.Equal(ApiErrorKind.Network, Assert.Throws<ApiException>(() => download.GetAwaiter().GetResult()).Kind);
+                    }
+                }
+            }
+            finally
+            {
+                server.Stop();
                 File.Delete(path);
             }
         }

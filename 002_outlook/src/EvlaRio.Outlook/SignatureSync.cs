@@ -81,7 +81,7 @@ namespace EvlaRio.Outlook
             var html = Path.Combine(folder, name + ".htm");
             var version = Path.Combine(folder, name + ".ido");
             if (File.Exists(html) && File.Exists(version) &&
-                File.ReadAllText(version).Trim() == info.Version) return false;
+                File.ReadAllText(version).Trim() == (info.Version ?? "")) return false;
 
             Directory.CreateDirectory(folder);
             var filesFolder = Path.Combine(folder, SignatureFiles.FilesFolder(name));

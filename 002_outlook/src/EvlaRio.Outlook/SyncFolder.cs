@@ -127,11 +127,14 @@ namespace EvlaRio.Outlook
             if (deleted == null)
             {
                 Remove(item);
+                if (System.Runtime.InteropServices.Marshal.IsComObject(item)) System.Runtime.InteropServices.Marshal.ReleaseComObject(item);
                 return;
             }
 
             var moved = Move(item, deleted);
             Remove(moved);
+            if (System.Runtime.InteropServices.Marshal.IsComObject(moved)) System.Runtime.InteropServices.Marshal.ReleaseComObject(moved);
+            if (System.Runtime.InteropServices.Marshal.IsComObject(item)) System.Runtime.InteropServices.Marshal.ReleaseComObject(item);
         }
 
         private LocalItem Fresh(string entryId, string uid)

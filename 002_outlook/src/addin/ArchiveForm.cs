@@ -303,6 +303,7 @@ namespace EvlaRio.Outlook
 
         private async Task StartAsync()
         {
+            var empty = false;
             await Run(
                 "Wird geladen …",
                 async () =>
@@ -319,11 +320,12 @@ namespace EvlaRio.Outlook
                         _mailbox.Visible = true;
                         _mailbox.Parent.Visible = true; // der Block mit der Überschrift darüber
                     }
-                    if (boxes.Count == 0 || boxes.All(b => b.Messages == 0))
+                    empty = boxes.Count == 0 || boxes.All(b => b.Messages == 0);
+                    if (empty)
                         _count.Text = "Im Archiv liegt noch keine Mail. Neue Mails erscheinen hier wenige Minuten nach dem Empfang.";
                 });
 
-            if (!IsDisposed)
+            if (!IsDisposed && !empty)
                 await SearchAsync();
         }
 

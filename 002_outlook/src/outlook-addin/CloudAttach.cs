@@ -295,7 +295,7 @@ namespace EvlaRio.Outlook
                 var saved = new List<string>();
                 var choice = CloudForm.Save(sizes, folders, async delegate (CloudFolder folder, IProgress<double> progress, System.Threading.CancellationToken ct)
                 {
-                    var total = Math.Max(1, files.Sum(y => new FileInfo(y.Key).Length));
+                    var total = Math.Max(1, files.Where(y => !saved.Contains(y.Key)).Sum(y => new FileInfo(y.Key).Length));
                     long done = 0;
                     using (var client = _client())
                     {

@@ -39,7 +39,8 @@ namespace EvlaRio.Outlook
 
         private EvlaRio.Core.Api.PhishingInfo _info;
 
-        private readonly HashSet<Outlook.Inspector> _watched;
+        // Je beobachtetem Mailfenster das Abmelden seiner Ereignisse.
+        private readonly Dictionary<Outlook.Inspector, System.Action> _watched;
 
         public PhishingGuard(Outlook.Application app, Action<string> log, Func<string, string, Task<PhishingReportResult>> report)
         {
@@ -49,7 +50,7 @@ namespace EvlaRio.Outlook
             _explorer = app.ActiveExplorer();
             _inspectors = app.Inspectors;
             _slots = new Dictionary<object, Slot>();
-            _watched = new HashSet<Outlook.Inspector>();
+            _watched = new Dictionary<Outlook.Inspector, System.Action>();
             if (_explorer != null)
             {
                 _explorer.SelectionChange += OnSelectionChange;
@@ -64,6 +65,11 @@ namespace EvlaRio.Outlook
                 _explorer.SelectionChange -= OnSelectionChange;
             }
             _inspectors.NewInspector -= OnNewInspector;
+            foreach (System.Action unhook in _watched.Values.ToList())
+            {
+                unhook();
+            }
+            _watched.Clear();
             foreach (object window in _slots.Keys.ToList())
             {
                 Remove(window);
@@ -120,10 +126,9 @@ namespace EvlaRio.Outlook
             {
                 Outlook.MailItem mail = inspector.CurrentItem as Outlook.MailItem;
                 bool done = Show(inspector, mail);
-                _watched.Add(inspector);
 
                 // Hat die Leiste beim Öffnen nicht geklappt, wird sie beim Aktivieren nachgezogen.
-                ((Outlook.InspectorEvents_10_Event)inspector).Activate += delegate
+                Outlook.InspectorEvents_10_ActivateEventHandler activate = delegate
                 {
                     Guard(delegate
                     {
@@ -134,13 +139,21 @@ namespace EvlaRio.Outlook
                         done = Show(inspector, mail);
                     });
                 };
-                ((Outlook.InspectorEvents_10_Event)inspector).Close += delegate
+                Outlook.InspectorEvents_10_CloseEventHandler close = delegate
                 {
                     Guard(delegate
                     {
+                        _watched[inspector]();
                         _watched.Remove(inspector);
                         Remove(inspector);
                     });
+                };
+                ((Outlook.InspectorEvents_10_Event)inspector).Activate += activate;
+                ((Outlook.InspectorEvents_10_Event)inspector).Close += close;
+                _watched[inspector] = delegate
+                {
+                    ((Outlook.InspectorEvents_10_Event)inspector).Activate -= activate;
+                    ((Outlook.InspectorEvents_10_Event)inspector).Close -= close;
                 };
             });
         }
@@ -304,7 +317,9 @@ namespace EvlaRio.Outlook
             {
                 sender = Try(delegate
                 {
-                    return mail.SenderEmailAddress;
+                    return mail.SenderEmailType == "EX"
+                        ? mail.Sender?.GetExchangeUser()?.PrimarySmtpAddress
+                        : mail.SenderEmailAddress;
                 });
                 subject = Try(delegate
                 {
@@ -342,6 +357,7 @@ namespace EvlaRio.Outlook
                     + Environment.NewLine + "Die Mail wird trotzdem nach Junk-E-Mail verschoben.");
             }
 
+            bool moved = false;
             Guard(delegate
             {
                 Outlook.MAPIFolder junk = JunkOf(mail);
@@ -351,13 +367,14 @@ namespace EvlaRio.Outlook
                     return;
                 }
                 mail.Move(junk);
+                moved = true;
 
                 _log("Phishing gemeldet: " + sender + (report != null && report.Blocked ? " (gesperrt)" : ""));
             });
 
             if (report != null && !report.Blocked)
             {
-                Ui.Info("Gemeldet und nach Junk-E-Mail verschoben. Der Absender gehört zu Ihrer "
+                Ui.Info("Gemeldet" + (moved ? " und nach Junk-E-Mail verschoben" : string.Empty) + ". Der Absender gehört zu Ihrer "
                     + "eigenen Firma und wurde deshalb nicht gesperrt. Bitte informieren Sie Ihre "
                     + "IT, das Konto könnte gehackt sein.");
             }

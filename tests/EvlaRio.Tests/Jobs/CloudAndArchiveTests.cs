@@ -7,6 +7,7 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
+using EvlaRio.Core.Api;
 using EvlaRio.Outlook;
 using Microsoft.Office.Interop.Outlook;
 using OutlookStandIn;
@@ -116,6 +117,56 @@ namespace EvlaRio.Tests.Jobs
 
                     using (var anna = stage.Portal.As())
                         Assert.Contains(anna.CloudListAsync("meine", 101).Result.Items, e => e.Name == "Entwürfe 2027" && e.IsFolder);
+                }
+            });
+        }
+
+        [Fact]
+        public void CopyKeptAfterAFailedSaveSurvivesEditingAgain()
+        {
+            Desk.Run(() =>
+            {
+                using (var stage = new Stage())
+                {
+                    stage.Click("Cloud");
+                    var form = Desk.Open<CloudBrowserForm>();
+                    var list = Desk.All<ListView>(form).Single();
+                    // Mono hands no document to a program, so each edit ends in the add-in's message that it could not open it.
+                    var opened = 0;
+                    Action edit = () =>
+                    {
+                        var mine = Desk.Find<Button>(form, "Meine Dateien");
+                        Desk.Until(() => mine.Enabled, "Fenster frei");
+                        mine.PerformClick();
+                        Desk.Until(() => mine.Enabled && list.Items.Cast<ListViewItem>().Any(i => i.Text == "Projekte"), "Dateien geladen");
+                        foreach (ListViewItem item in list.Items) item.Selected = item.Text == "Projekte";
+                        typeof(Control).GetMethod("OnDoubleClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(list, new object[] { EventArgs.Empty });
+                        Desk.Until(() => list.Items.Cast<ListViewItem>().Any(i => i.Text.StartsWith("Angebot.docx")), "Ordner Projekte offen");
+                        foreach (ListViewItem item in list.Items) item.Selected = item.Text.StartsWith("Angebot.docx");
+                        Desk.OnNextForm(box => { opened++; box.Close(); });
+                        Desk.Click(form, "Bearbeiten");
+                    };
+                    edit();
+                    Desk.Until(() => opened == 1, "zum Bearbeiten geholt");
+                    var root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "EvlaRio", "Bearbeiten");
+                    var copy = Directory.GetFiles(root, "Angebot.docx", SearchOption.AllDirectories).Single();
+                    File.AppendAllText(copy, "Änderung");
+                    var changed = File.ReadAllBytes(copy);
+
+                    // Signed out before the change is up: it cannot be saved and stays here.
+                    string failed = null;
+                    Desk.OnNextForm(box => box.DialogResult = DialogResult.Yes);
+                    stage.Controller.SignOut();
+                    Desk.Until(() => !stage.Controller.IsRegistered, "abgemeldet");
+                    Desk.OnNextForm(box => { failed = Desk.MessageText(box); box.Close(); });
+                    Desk.Until(() => failed != null, "nicht gespeichert", 30);
+                    Assert.Contains("geht nicht verloren:\n" + copy, failed);
+
+                    using (var client = new ApiClient(stage.Portal.Url))
+                        stage.Controller.Settings.SetToken(new DpapiProtector(), client.RegisterAsync(Portal.Anna, Portal.AnnaPassword, "Test").Result.Token);
+                    edit();
+                    Desk.Until(() => opened == 2, "wieder zum Bearbeiten geholt");
+                    Assert.Equal(changed, File.ReadAllBytes(copy));
                 }
             });
         }

@@ -160,6 +160,21 @@ namespace EvlaRio.Tests.Jobs
         }
 
         [Fact]
+        public void SyncLeavesOutlookAloneWhenNoAccountHasTheAddress()
+        {
+            Desk.Run(() =>
+            {
+                using (var stage = new Stage())
+                {
+                    stage.Controller.Settings.Email = "a.berger@firma-beispiel.de";
+                    Desk.Wait(stage.Controller.SyncAsync(false));
+                    Assert.DoesNotContain(stage.Folder("Kalender").Contents, i => i.Subject == "Teamrunde");
+                    Assert.Contains("kein Outlook-Konto für a.berger@firma-beispiel.de gefunden", stage.Log);
+                }
+            });
+        }
+
+        [Fact]
         public void HarmlessSyncLogIsRemovedTheRealOneStays()
         {
             Desk.Run(() =>

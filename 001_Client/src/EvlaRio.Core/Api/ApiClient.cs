@@ -368,17 +368,29 @@ namespace EvlaRio.Core.Api
                     throw Error(response.StatusCode, errorBody, _withToken);
                 }
                 long total = response.Content.Headers.ContentLength.GetValueOrDefault();
+                // Nach den Kopfzeilen gilt die Zeitüberschreitung des Clients für jede Pause im Datenstrom.
+                using (var idle = new CancellationTokenSource())
                 using (Stream source = await response.Content.ReadAsStreamAsync().ConfigureAwait(false))
+                using (idle.Token.Register(source.Dispose))
                 using (Stream target = File.Create(path))
                 {
                     byte[] buffer = new byte[81920];
                     long done = 0;
                     int read;
-                    while ((read = await source.ReadAsync(buffer, 0, buffer.Length, ct).ConfigureAwait(false)) > 0)
+                    try
                     {
-                        await target.WriteAsync(buffer, 0, read, ct).ConfigureAwait(false);
-                        done += read;
-                        if (total > 0) progress?.Report((double)done / total);
+                        idle.CancelAfter(_http.Timeout);
+                        while ((read = await source.ReadAsync(buffer, 0, buffer.Length, ct).ConfigureAwait(false)) > 0)
+                        {
+                            await target.WriteAsync(buffer, 0, read, ct).ConfigureAwait(false);
+                            done += read;
+                            if (total > 0) progress?.Report((double)done / total);
+                            idle.CancelAfter(_http.Timeout);
+                        }
+                    }
+                    catch (Exception ex) when (idle.IsCancellationRequested)
+                    {
+                        throw new ApiException(ApiErrorKind.Network, 0, "Zeitüberschreitung beim Herunterladen", ex);
                     }
                 }
             }

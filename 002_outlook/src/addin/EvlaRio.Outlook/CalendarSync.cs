@@ -69,7 +69,7 @@ namespace EvlaRio.Outlook
             foreach (Account account in session.Accounts)
                 try { if (string.Equals(account.SmtpAddress?.Trim(), email, StringComparison.OrdinalIgnoreCase)) return account.DeliveryStore; }
                 catch (COMException) { }
-            return session.DefaultStore;
+            return null;
         }
 
         // ---------- Datendatei ----------

@@ -165,6 +165,8 @@ namespace EvlaRio.Outlook
             if (disposing)
             {
                 _tip.Dispose();
+                _title.Font.Dispose();
+                Font.Dispose();
             }
             base.Dispose(disposing);
         }

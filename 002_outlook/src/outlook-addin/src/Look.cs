@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.Runtime.InteropServices;
 using System.Windows.Forms;
 
 namespace EvlaRio.Outlook
@@ -18,6 +19,9 @@ namespace EvlaRio.Outlook
         public static readonly Color Success = Color.FromArgb(24, 128, 56);
         public static readonly Color SuccessSoft = Color.FromArgb(230, 244, 234);
         public static readonly Color Neutral = Color.FromArgb(234, 236, 239);
+
+        [DllImport("user32.dll")]
+        private static extern bool DestroyIcon(IntPtr icon);
 
         public static Font StrongFont() => new Font("Segoe UI", 9f, FontStyle.Bold);
 
@@ -49,7 +53,9 @@ namespace EvlaRio.Outlook
             form.Font = new Font("Segoe UI", 9f);
             form.BackColor = Page;
             form.ForeColor = Ink;
-            form.Icon = Icon.FromHandle(((Bitmap)icon).GetHicon());
+            var handle = ((Bitmap)icon).GetHicon();
+            form.Icon = Icon.FromHandle(handle);
+            form.Disposed += (s, e) => DestroyIcon(handle);
         }
 
         /// <summary>Kopfzeile, Inhalt und Fußzeile untereinander; das Fenster passt sich ihnen an.</summary>

@@ -73,6 +73,8 @@ namespace EvlaRio.Outlook {
 			}
 
 			var s = new Session { Id = entry.Id, Name = Safe(entry.Name), Dir = Path.Combine(_root, entry.Id.ToString()) };
+			// Eine gescheiterte Bearbeitung behält ihre Fassung; die neue bekommt einen eigenen Ordner.
+			for (var n = 2; Kept(s.Dir); n++) s.Dir = Path.Combine(_root, entry.Id + "-" + n);
 			try {
 				using (var c = _client()) await c.CloudLockAsync(entry.Id);
 				s.LastLock = DateTime.UtcNow;
@@ -330,6 +332,14 @@ namespace EvlaRio.Outlook {
 			} catch (Exception e) {
 				_log("Firmen-Cloud: Öffnen fehlgeschlagen: " + e.Message);
 				Ui.Info("Die Datei ließ sich nicht öffnen: " + e.Message);
+			}
+		}
+
+		private static bool Kept(string dir) {
+			try {
+				return JsonConvert.DeserializeObject<Session>(File.ReadAllText(Path.Combine(dir, MetaFile)))?.Failed == true;
+			} catch (IOException) {
+				return false;
 			}
 		}
 

@@ -364,7 +364,7 @@ namespace EvlaRio.Outlook
                 Settings.Name = result.Name;
                 Settings.TokenExpiresAt = result.ExpiresAt;
                 Settings.SetToken(_protector, result.Token);
-                SaveSettings();
+                Settings.Save(_directory);
                 Log("Registriert als " + result.Email);
                 Changed();
                 if (after != null) after();
