@@ -265,9 +265,7 @@ namespace EvlaRio.Outlook
             {
                 SenderAddress = Try(delegate
                 {
-                    return mail.SenderEmailType == "EX"
-                        ? mail.Sender?.GetExchangeUser()?.PrimarySmtpAddress
-                        : mail.SenderEmailAddress;
+                    return SenderAddress(mail);
                 }),
                 SenderName = Try(delegate
                 {
@@ -317,9 +315,7 @@ namespace EvlaRio.Outlook
             {
                 sender = Try(delegate
                 {
-                    return mail.SenderEmailType == "EX"
-                        ? mail.Sender?.GetExchangeUser()?.PrimarySmtpAddress
-                        : mail.SenderEmailAddress;
+                    return SenderAddress(mail);
                 });
                 subject = Try(delegate
                 {
@@ -447,6 +443,14 @@ namespace EvlaRio.Outlook
             catch (Exception)
             {
             }
+        }
+
+        // Die SMTP-Adresse des Absenders, bei einem Exchange-Konto die des Exchange-Benutzers.
+        private static string SenderAddress(Outlook.MailItem mail)
+        {
+            return mail.SenderEmailType == "EX"
+                ? mail.Sender?.GetExchangeUser()?.PrimarySmtpAddress
+                : mail.SenderEmailAddress;
         }
 
         // Jede Eigenschaft der Mail wird für sich gelesen, damit eine fehlende nicht alle anderen

@@ -102,9 +102,7 @@ namespace EvlaRio.Tests.Jobs
                     var form = Desk.Open<CloudBrowserForm>();
                     var list = Desk.All<ListView>(form).Single();
                     Desk.Until(() => list.Items.Count > 0, "Dateien geladen");
-                    list.Items.Cast<ListViewItem>().First(i => i.Text == "Projekte").Selected = true;
-                    // A double click on the folder, as the list raises it.
-                    typeof(Control).GetMethod("OnDoubleClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(list, new object[] { EventArgs.Empty });
+                    OpenFolder(list, "Projekte");
                     Desk.Until(() => list.Items.Cast<ListViewItem>().Any(i => i.Text == "Angebot.docx"), "Ordner Projekte offen");
 
                     Desk.OnNextForm(dialog =>
@@ -139,8 +137,7 @@ namespace EvlaRio.Tests.Jobs
                         Desk.Until(() => mine.Enabled, "Fenster frei");
                         mine.PerformClick();
                         Desk.Until(() => mine.Enabled && list.Items.Cast<ListViewItem>().Any(i => i.Text == "Projekte"), "Dateien geladen");
-                        foreach (ListViewItem item in list.Items) item.Selected = item.Text == "Projekte";
-                        typeof(Control).GetMethod("OnDoubleClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(list, new object[] { EventArgs.Empty });
+                        OpenFolder(list, "Projekte");
                         Desk.Until(() => list.Items.Cast<ListViewItem>().Any(i => i.Text.StartsWith("Angebot.docx")), "Ordner Projekte offen");
                         foreach (ListViewItem item in list.Items) item.Selected = item.Text.StartsWith("Angebot.docx");
                         Desk.OnNextForm(box => { opened++; box.Close(); });
@@ -201,6 +198,13 @@ namespace EvlaRio.Tests.Jobs
         private static void Sync(Stage stage)
         {
             Desk.Wait(stage.Controller.SyncAsync(false));
+        }
+
+        /// <summary>A double click on the folder alone, as the list raises it.</summary>
+        private static void OpenFolder(ListView list, string name)
+        {
+            foreach (ListViewItem item in list.Items) item.Selected = item.Text == name;
+            typeof(Control).GetMethod("OnDoubleClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(list, new object[] { EventArgs.Empty });
         }
     }
 }
