@@ -6,8 +6,8 @@ using EvlaRio.Core.Api;
 namespace EvlaRio.Outlook
 {
     /// <summary>
-    /// The seam behind <see cref="ArchivePane"/> for the Outlook add-in. Each archive operation
-    /// the pane needs is supplied as a delegate, and runtime binds this backend.
+    /// The seam behind <see cref="ArchiveForm"/> for the Outlook add-in. Each archive operation
+    /// the form needs is supplied as a delegate, and runtime binds this backend.
     /// </summary>
     internal sealed class ArchiveBackend
     {

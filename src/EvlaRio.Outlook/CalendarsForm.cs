@@ -93,18 +93,18 @@ namespace EvlaRio.Outlook
             _items = items;
             _list.SuspendLayout();
             _list.Controls.Clear();
-            foreach (CalendarInfo i in items)
+            foreach (CalendarInfo calendar in items)
             {
-                bool own = i.Kind != "colleague";
-                string role = i.Kind == "own" ? "Ihr Kalender"
-                    : i.Kind == "group" ? "Gruppenpostfach"
-                    : Levels[Math.Max(0, Math.Min(Levels.Length - 1, i.Level))];
+                bool own = calendar.Kind != "colleague";
+                string role = calendar.Kind == "own" ? "Ihr Kalender"
+                    : calendar.Kind == "group" ? "Gruppenpostfach"
+                    : Levels[Math.Max(0, Math.Min(Levels.Length - 1, calendar.Level))];
                 _list.Controls.Add(new CheckBox
                 {
-                    Text = i.Display + " – " + role,
-                    Checked = own || i.Subscribed,
+                    Text = calendar.Display + " – " + role,
+                    Checked = own || calendar.Subscribed,
                     Enabled = !own,
-                    Tag = own ? null : i.Owner,
+                    Tag = own ? null : calendar.Owner,
                     AutoSize = true,
                     MaximumSize = new System.Drawing.Size(424, 0),
                     Margin = new Padding(0, 0, 0, 8),

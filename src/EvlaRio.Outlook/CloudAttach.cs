@@ -147,17 +147,17 @@ namespace EvlaRio.Outlook
                         {
                             for (var i = 0; i < chosen.Count; i++)
                             {
-                                var match = chosen[i];
+                                var candidate = chosen[i];
                                 var before = done;
-                                var steps = new Progress<double>(p => progress.Report((before + p * match.Size) / total));
-                                var item = await client.CloudUploadAsync(files[i], match.Name, "anhaenge", 0, steps, ct);
+                                var steps = new Progress<double>(p => progress.Report((before + p * candidate.Size) / total));
+                                var item = await client.CloudUploadAsync(files[i], candidate.Name, "anhaenge", 0, steps, ct);
                                 var link = await client.CloudLinkAsync(item.Id, info.LinkDays, password, true, ct);
                                 if (link.Expires > 0)
                                 {
                                     until = DateTimeOffset.FromUnixTimeSeconds(link.Expires).LocalDateTime.Date;
                                 }
-                                shared.Add(new SharedFile { Name = match.Name, Size = item.Size > 0 ? item.Size : match.Size, Url = link.Url });
-                                done += match.Size;
+                                shared.Add(new SharedFile { Name = candidate.Name, Size = item.Size > 0 ? item.Size : candidate.Size, Url = link.Url });
+                                done += candidate.Size;
                             }
                         }
                     }

@@ -377,8 +377,8 @@ namespace EvlaRio.Outlook {
 			[JsonIgnore] public DateTime LastLock { get; set; }
 			/// <summary>Aufeinanderfolgende Durchgänge, in denen die Datei geschlossen war – erst nach ein paar endet die Bearbeitung.</summary>
 			[JsonIgnore] public int ClosedTicks { get; set; }
-			/// <summary>Wie viele Durchgänge hintereinander „belegt“ als Grund gefunden wurde.</summary>
 			[JsonIgnore] public string Reason { get; set; }
+			/// <summary>Wie viele Durchgänge hintereinander „belegt“ als Grund gefunden wurde.</summary>
 			[JsonIgnore] public int HeldTicks { get; set; }
 			[JsonIgnore] public DateTime Started { get; set; } = DateTime.UtcNow;
 		}

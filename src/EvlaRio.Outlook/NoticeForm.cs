@@ -42,20 +42,20 @@ namespace EvlaRio.Outlook
                 Size = new Size(28, 28), Margin = new Padding(0, 2, 12, 0)
             }, 0, 0);
 
-            var text1 = new FlowLayoutPanel
+            var texts = new FlowLayoutPanel
             {
                 FlowDirection = FlowDirection.TopDown,
                 AutoSize = true,
                 WrapContents = false,
                 Margin = Padding.Empty
             };
-            text1.Controls.Add(new Label
+            texts.Controls.Add(new Label
             {
                 Text = title, AutoSize = true, MaximumSize = new Size(TextWidth, 0),
                 Font = Look.StrongFont(), ForeColor = Look.Ink, Margin = Padding.Empty
             });
-            text1.Controls.Add(Look.Note(text, TextWidth, Look.Muted, new Padding(0, 4, 0, 0)));
-            row.Controls.Add(text1, 1, 0);
+            texts.Controls.Add(Look.Note(text, TextWidth, Look.Muted, new Padding(0, 4, 0, 0)));
+            row.Controls.Add(texts, 1, 0);
 
             var close = new Label
             {

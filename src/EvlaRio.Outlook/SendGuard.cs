@@ -17,8 +17,8 @@ namespace EvlaRio.Outlook
     ///   the window running out drops the saved copy.
     /// - With the delay off, a leftover header is removed before the mail goes out.
     ///
-    /// Before either, the interceptor may confirm the recipients with the user; it cancels the command and
-    /// re-sends the mail once the user lets it go.
+    /// Before either, the interceptor may hold the mail for the user (large attachments as cloud links); it
+    /// cancels the command and re-sends the mail once the user lets it go.
     /// </summary>
     internal sealed partial class SendGuard : IDisposable
     {
@@ -32,7 +32,7 @@ namespace EvlaRio.Outlook
         private readonly Func<string, Task<ScheduledCancelResult>> _cancel;
         private readonly Action<string> _log;
 
-        /// <summary>Confirms a send before it goes out, through the Departure dialog. The callback
+        /// <summary>Holds a send before it goes out, for the dialog of <see cref="CloudForm"/>. The callback
         /// sends the mail and only runs when the user decides to let it go.</summary>
         private readonly Func<MailItem, Action, bool> _intercept;
         private readonly string _temp;
@@ -61,8 +61,8 @@ namespace EvlaRio.Outlook
         /// <summary>Whether the mail is sent from the account this add-in is used with.</summary>
         public bool IsOwn(MailItem mail)
         {
-            var ido = _email();
-            if (string.IsNullOrEmpty(ido)) return false;
+            var email = _email();
+            if (string.IsNullOrEmpty(email)) return false;
 
             string address = null;
             try
@@ -74,7 +74,7 @@ namespace EvlaRio.Outlook
             }
 
             if (string.IsNullOrEmpty(address)) address = OutlookAccount.DefaultSmtpAddress(_app);
-            return string.Equals((address ?? string.Empty).Trim(), ido, StringComparison.OrdinalIgnoreCase);
+            return string.Equals((address ?? string.Empty).Trim(), email, StringComparison.OrdinalIgnoreCase);
         }
 
         /// <summary>
@@ -94,7 +94,7 @@ namespace EvlaRio.Outlook
             }
             catch (COMException) when (_intercepted)
             {
-                // The Departure decline that interrupted it.
+                // The intercept that interrupted it.
             }
             finally
             {
@@ -133,7 +133,7 @@ namespace EvlaRio.Outlook
                 var marker = Read(mail);
                 var own = _scheduledId != null && SendLater.IdOf(marker) == _scheduledId;
 
-                // Check the recipients with the user before anything goes out.
+                // The interceptor checks the mail before anything goes out.
                 if (!_resending && _intercept != null)
                 {
                     var due = own ? (DateTime?)_scheduledDue : null;
@@ -289,10 +289,10 @@ namespace EvlaRio.Outlook
                 var items = sent.Items;
                 items.Sort("[SentOn]", true);
 
-                var checked_ = 0;
+                var seen = 0;
                 foreach (var row in items)
                 {
-                    if (++checked_ > 30) break;
+                    if (++seen > 30) break;
                     if (!(row is MailItem candidate)) continue;
 
                     if (candidate.SentOn < pending.SentAt.AddMinutes(-2)) break;

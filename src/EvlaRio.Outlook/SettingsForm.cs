@@ -23,7 +23,7 @@ namespace EvlaRio.Outlook
             Margin = new Padding(0, 4, 0, 0),
             Visible = false,
         };
-        private readonly Button _signIn = Look.Plain("Abmelden");
+        private readonly Button _signOut = Look.Plain("Abmelden");
         private readonly Button _portal = Look.Plain("Kundenportal öffnen");
         private readonly CheckBox _updatesAuto = new CheckBox
         {
@@ -71,8 +71,8 @@ namespace EvlaRio.Outlook
 
             var innerWidth = 488;
 
-            _signIn.Margin = Padding.Empty;
-            var accountButtons = Look.Row(_signIn, _portal);
+            _signOut.Margin = Padding.Empty;
+            var accountButtons = Look.Row(_signOut, _portal);
             accountButtons.Margin = new Padding(0, 12, 0, 0);
 
             page.Controls.Add(Look.Card(ContentWidth, "Konto",
@@ -166,7 +166,7 @@ namespace EvlaRio.Outlook
                     _controller.SetUndoSeconds(SendLater.UndoChoices[_undo.SelectedIndex]);
             });
 
-            _signIn.Click += (s, e) => Guard(() =>
+            _signOut.Click += (s, e) => Guard(() =>
             {
                 if (_controller.IsRegistered)
                     _controller.SignOut();
@@ -217,7 +217,7 @@ namespace EvlaRio.Outlook
                         : settings.Name + " · " + settings.Email)
                     : "Nicht registriert";
 
-                _signIn.Text = _controller.IsRegistered ? "Abmelden" : "Registrieren";
+                _signOut.Text = _controller.IsRegistered ? "Abmelden" : "Registrieren";
 
                 if (!_controller.IsRegistered)
                     _quota.Visible = false;

@@ -35,7 +35,7 @@ namespace EvlaRio.Core.Sync
             if (string.IsNullOrWhiteSpace(body)) return false;
 
             string folder = null;
-            int gemeldet = 0, harmlos = 0;
+            int gemeldet = 0, genannt = 0;
             foreach (var raw in body.Replace("\r\n", "\n").Split('\n'))
             {
                 var line = raw.Trim();
@@ -63,9 +63,9 @@ namespace EvlaRio.Core.Sync
                  || line.IndexOf("Error",   StringComparison.OrdinalIgnoreCase) >= 0
                  || line.IndexOf("Warnung", StringComparison.OrdinalIgnoreCase) >= 0
                  || line.IndexOf("Warning", StringComparison.OrdinalIgnoreCase) >= 0)
-                    harmlos++;
+                    genannt++;
             }
-            return gemeldet > 0 && harmlos <= gemeldet;
+            return gemeldet > 0 && genannt <= gemeldet;
         }
 
         private static bool IsContainerOnly(string name)
