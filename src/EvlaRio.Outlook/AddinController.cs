@@ -724,7 +724,7 @@ namespace EvlaRio.Outlook
             using (var dialog = new WhenForm("Später senden", "Der Mailserver verschickt „" + subject
                 + "“ zum gewählten Zeitpunkt, auch wenn Outlook geschlossen ist (höchstens 4 Tage im Voraus). Bis dahin können "
                 + "Sie den Versand im Kundenportal unter „Geplante Mails“ stoppen.", "Später senden",
-                suggested, 4))
+                suggested, SendLater.MaxDelay.Days))
             {
                 if (dialog.ShowDialog(OutlookWindow.Owner()) != DialogResult.OK) return;
                 due = dialog.Due;

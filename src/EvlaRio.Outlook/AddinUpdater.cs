@@ -15,7 +15,7 @@ namespace EvlaRio.Outlook
         public static Task<Version> AvailableAsync(string serverUrl) =>
             Task.Run(async () =>
             {
-                var manifest = Path.Combine(InstallDirectory, "EvlaRio.Outlook.vsto");
+                var manifest = Path.Combine(InstallDirectory, Core.Update.AddinUpdate.Manifest);
                 if (string.IsNullOrEmpty(serverUrl) || !File.Exists(manifest)) return null;
                 var local = Core.Update.AddinUpdate.ManifestVersion(File.ReadAllText(manifest));
                 using (var http = new System.Net.Http.HttpClient { Timeout = TimeSpan.FromMinutes(1) })
@@ -30,7 +30,7 @@ namespace EvlaRio.Outlook
         {
             try
             {
-                var manifest = Path.Combine(InstallDirectory, "EvlaRio.Outlook.vsto");
+                var manifest = Path.Combine(InstallDirectory, Core.Update.AddinUpdate.Manifest);
                 return File.Exists(manifest) ? Core.Update.AddinUpdate.ManifestVersion(File.ReadAllText(manifest)) : null;
             }
             catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
@@ -50,7 +50,7 @@ namespace EvlaRio.Outlook
         private static async Task<string> CheckCoreAsync(string serverUrl)
         {
             var root = InstallDirectory;
-            var manifest = Path.Combine(root, "EvlaRio.Outlook.vsto");
+            var manifest = Path.Combine(root, Core.Update.AddinUpdate.Manifest);
             if (string.IsNullOrEmpty(serverUrl) || !File.Exists(manifest)) return null;
             var local = Core.Update.AddinUpdate.ManifestVersion(File.ReadAllText(manifest));
             var baseUrl = serverUrl.TrimEnd('/') + "/addin/";
@@ -73,19 +73,19 @@ namespace EvlaRio.Outlook
                     File.WriteAllBytes(target, data);
                 }
                 // Das geladene Manifest muss zu der Version gehören, die der Server angekündigt hat.
-                if (!Equals(Core.Update.AddinUpdate.ManifestVersion(File.ReadAllText(Path.Combine(staging, "EvlaRio.Outlook.vsto"))), remote))
+                if (!Equals(Core.Update.AddinUpdate.ManifestVersion(File.ReadAllText(Path.Combine(staging, Core.Update.AddinUpdate.Manifest))), remote))
                 {
                     Directory.Delete(staging, true);
                     return "Add-in: geladenes Manifest passt nicht zu Version " + remote + " – übersprungen.";
                 }
                 foreach (var f in files)
-                    if (f != "EvlaRio.Outlook.vsto")
+                    if (f != Core.Update.AddinUpdate.Manifest)
                     {
                         var target = Core.Update.AddinUpdate.LocalPath(root, f);
                         Directory.CreateDirectory(Path.GetDirectoryName(target));
                         File.Copy(Core.Update.AddinUpdate.LocalPath(staging, f), target, true);
                     }
-                File.Copy(Path.Combine(staging, "EvlaRio.Outlook.vsto"), manifest, true);   // zuletzt: erst jetzt ist die neue Version abrufbar
+                File.Copy(Path.Combine(staging, Core.Update.AddinUpdate.Manifest), manifest, true);   // zuletzt: erst jetzt ist die neue Version abrufbar
                 Directory.Delete(staging, true);
                 RemoveOldVersions(root, remote);
                 return "Add-in: Version " + remote + " geladen (bisher " + (local?.ToString() ?? "unbekannt") + ") – aktiv nach dem nächsten Start von Outlook.";

@@ -44,12 +44,11 @@ namespace EvlaRio.Outlook
             var pattern = a.GetRecurrencePattern();
             try
             {
-                var type = (int)pattern.RecurrenceType;
                 var yearly = pattern.RecurrenceType == OlRecurrenceType.olRecursYearly
                     || pattern.RecurrenceType == OlRecurrenceType.olRecursYearNth;
                 var p = new OutlookPattern
                 {
-                    Type = type,
+                    Type = (int)pattern.RecurrenceType,
                     Interval = yearly
                         ? OutlookMapping.YearsFromOutlookInterval(Try(() => pattern.Interval))
                         : Math.Max(1, Try(() => pattern.Interval)),

@@ -15,6 +15,8 @@ namespace EvlaRio.Outlook
 
         const string DefaultSubject = "Abwesenheitsnotiz";
 
+        const int MaxForwards = 5;
+
         readonly VacationBackend _backend;
         bool _loaded;
         bool _busy;
@@ -103,7 +105,7 @@ namespace EvlaRio.Outlook
             body.Controls.Add(Look.Card(ContentWidth, "Weiterleitung während der Abwesenheit",
                 picking, addresses,
                 Look.Hint(
-                    "Bis zu " + 5 + " Adressen Ihrer Domain. "
+                    "Bis zu " + MaxForwards + " Adressen Ihrer Domain. "
                     + "Weitergeleitet wird nur, solange die Abwesenheit läuft.", inner),
                 Look.Hint(
                     "Eine Kopie bleibt in Ihrem Postfach. Jeder Absender erhält höchstens einmal am Tag eine Antwort.", inner)));
@@ -150,7 +152,7 @@ namespace EvlaRio.Outlook
             bool ready = _loaded && !_busy;
             _subject.Enabled = _text.Enabled = _range.Enabled = _active.Enabled = ready;
             _from.Enabled = _until.Enabled = ready && _range.Checked;
-            _pick.Enabled = _add.Enabled = ready && _forwards.Items.Count < 5;
+            _pick.Enabled = _add.Enabled = ready && _forwards.Items.Count < MaxForwards;
             _forwards.Enabled = ready;
             _remove.Enabled = ready && _forwards.SelectedIndex >= 0;
             _save.Enabled = ready;
@@ -294,9 +296,9 @@ namespace EvlaRio.Outlook
                 Say("Diese Adresse steht schon in der Liste.", true);
                 return;
             }
-            if (_forwards.Items.Count >= 5)
+            if (_forwards.Items.Count >= MaxForwards)
             {
-                Say("Höchstens " + 5 + " Adressen.", true);
+                Say("Höchstens " + MaxForwards + " Adressen.", true);
                 return;
             }
 

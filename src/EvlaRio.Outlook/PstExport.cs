@@ -113,7 +113,7 @@ namespace EvlaRio.Outlook
                 // Als gelesen markieren.
                 try
                 {
-                    mail.PropertyAccessor.SetProperty(MessageFlags, (int)MsgFlagRead);
+                    mail.PropertyAccessor.SetProperty(MessageFlags, MsgFlagRead);
                 }
                 catch (COMException)
                 {

@@ -176,7 +176,7 @@ namespace EvlaRio.Outlook
 
                     Directory.CreateDirectory(_temp);
                     pending.Template = Path.Combine(_temp, pending.Id + ".oft");
-                    ((_MailItem)mail).SaveAs(pending.Template, OlSaveAsType.olTemplate);
+                    mail.SaveAs(pending.Template, OlSaveAsType.olTemplate);
                 }
                 catch (Exception ex)
                 {
