@@ -184,7 +184,7 @@ namespace EvlaRio.Outlook
         public DateTime? LastSync => _sync?.LastRun;
 
         /// <summary>Kalender und Kontakte gegen den GALVAVO-Server angleichen.</summary>
-        public async System.Threading.Tasks.Task SyncAsync(bool interactive)
+        public async Task SyncAsync(bool interactive)
         {
             if (!IsRegistered || _sync == null) return;
             try
@@ -208,7 +208,7 @@ namespace EvlaRio.Outlook
             }
         }
 
-        private async System.Threading.Tasks.Task RefreshSignatureAsync()
+        private async Task RefreshSignatureAsync()
         {
             try
             {
@@ -223,7 +223,7 @@ namespace EvlaRio.Outlook
             catch (Exception e) when (!(e is ApiException)) { Log("Signatur: nicht eingerichtet: " + e.Message); }
         }
 
-        private async System.Threading.Tasks.Task RefreshPhishingAsync()
+        private async Task RefreshPhishingAsync()
         {
             if (_phishing == null) return;
             try
@@ -235,7 +235,7 @@ namespace EvlaRio.Outlook
             catch (ApiException e) when (!e.TokenRejected) { Log("Phishing-Warnung: Angaben nicht abrufbar: " + e.Message); }
         }
 
-        private async System.Threading.Tasks.Task RefreshCloudAsync()
+        private async Task RefreshCloudAsync()
         {
             if (_cloud == null) return;
             try
@@ -307,7 +307,7 @@ namespace EvlaRio.Outlook
         }
 
         /// <summary>Postfächer, die nur lesend freigegeben sind.</summary>
-        private async System.Threading.Tasks.Task RefreshSharesAsync()
+        private async Task RefreshSharesAsync()
         {
             try
             {
@@ -451,7 +451,7 @@ namespace EvlaRio.Outlook
             _vacationForm.Show(OutlookWindow.Owner());
         }
 
-        public async System.Threading.Tasks.Task RefreshVacationAsync()
+        public async Task RefreshVacationAsync()
         {
             if (!IsRegistered) return;
             try
@@ -473,7 +473,7 @@ namespace EvlaRio.Outlook
         }
 
         /// <summary>Kontoangaben vom Server; null, wenn nicht registriert oder nicht abrufbar.</summary>
-        public async System.Threading.Tasks.Task<MeInfo> LoadMeAsync()
+        public async Task<MeInfo> LoadMeAsync()
         {
             if (!IsRegistered) return null;
             try
@@ -880,7 +880,7 @@ namespace EvlaRio.Outlook
             if (automatic) CheckForUpdateAsync();
         }
 
-        private async System.Threading.Tasks.Task CheckForUpdateAsync()
+        private async Task CheckForUpdateAsync()
         {
             if (UpdateLoaded || _updateRunning) return;
             try
@@ -907,7 +907,7 @@ namespace EvlaRio.Outlook
         }
 
         /// <summary>„Update installieren“ auf Knopfdruck.</summary>
-        public async System.Threading.Tasks.Task InstallUpdateAsync()
+        public async Task InstallUpdateAsync()
         {
             if (UpdateLoaded) { NotifyLoaded(); return; }
             if (_updateRunning) return;
@@ -932,7 +932,7 @@ namespace EvlaRio.Outlook
             "EvlaRio " + (AddinUpdater.InstalledVersion()?.ToString() ?? string.Empty) + " wird beim nächsten Start von Outlook aktiv.");
 
         /// <summary>Update laden; nur einer zur Zeit.</summary>
-        private async System.Threading.Tasks.Task<bool> LoadUpdateAsync()
+        private async Task<bool> LoadUpdateAsync()
         {
             _updateRunning = true;
             try

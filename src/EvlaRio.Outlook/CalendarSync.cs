@@ -144,7 +144,7 @@ namespace EvlaRio.Outlook
                     state.Save(file);
                     Report("Kalender " + cal.Owner, result);
                 }
-                catch (Core.Api.ApiException e) when (e.Kind == Core.Api.ApiErrorKind.Forbidden || e.Kind == Core.Api.ApiErrorKind.NotFound)
+                catch (ApiException e) when (e.Kind == ApiErrorKind.Forbidden || e.Kind == ApiErrorKind.NotFound)
                 {
                     _log("Kalender " + cal.Owner + ": " + e.Message);
                 }

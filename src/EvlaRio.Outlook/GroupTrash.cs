@@ -70,7 +70,7 @@ namespace EvlaRio.Outlook {
 				cancel = true;
 				_moving = true;
 				if (sameFolder) Delete(Move(item, moveTo));
-				else { var moved = Move(item, _groupTrash); if (moved != null && System.Runtime.InteropServices.Marshal.IsComObject(moved)) System.Runtime.InteropServices.Marshal.ReleaseComObject(moved); }
+				else { var moved = Move(item, _groupTrash); if (moved != null && Marshal.IsComObject(moved)) Marshal.ReleaseComObject(moved); }
 			} catch (System.Exception e) {
 				cancel = false;
 				_log("Gruppenpostfach löschen: " + e.Message);

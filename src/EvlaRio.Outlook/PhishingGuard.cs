@@ -37,7 +37,7 @@ namespace EvlaRio.Outlook
             public bool TitleInset;
         }
 
-        private EvlaRio.Core.Api.PhishingInfo _info;
+        private PhishingInfo _info;
 
         // Je beobachtetem Mailfenster das Abmelden seiner Ereignisse.
         private readonly Dictionary<Outlook.Inspector, System.Action> _watched;
@@ -78,7 +78,7 @@ namespace EvlaRio.Outlook
 
         // Ohne Angaben wird jede Leiste ausgeblendet. Kommen sie zum ersten Mal, wird die
         // aktuelle Auswahl sofort geprüft.
-        public void Update(EvlaRio.Core.Api.PhishingInfo info)
+        public void Update(PhishingInfo info)
         {
             bool wasIdle = _info == null;
             _info = info;

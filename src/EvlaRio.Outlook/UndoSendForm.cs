@@ -14,7 +14,7 @@ namespace EvlaRio.Outlook
         private const int TextWidth = 280;
         private const int MarginSeconds = 2;
 
-        private readonly System.Windows.Forms.Timer _tick = new System.Windows.Forms.Timer { Interval = 250 };
+        private readonly Timer _tick = new Timer { Interval = 250 };
         private readonly Label _count = new Label
         {
             AutoSize = true,

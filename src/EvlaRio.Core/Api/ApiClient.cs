@@ -546,8 +546,8 @@ namespace EvlaRio.Core.Api
             string server = null;
             try
             {
-                var doc = Newtonsoft.Json.Linq.JToken.Parse(text ?? string.Empty) as Newtonsoft.Json.Linq.JObject;
-                if (doc != null && doc["error"] != null && doc["error"].Type == Newtonsoft.Json.Linq.JTokenType.String)
+                var doc = JToken.Parse(text ?? string.Empty) as JObject;
+                if (doc != null && doc["error"] != null && doc["error"].Type == JTokenType.String)
                 {
                     server = ((string)doc["error"]).Trim();
                 }

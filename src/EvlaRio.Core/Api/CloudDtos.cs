@@ -161,7 +161,7 @@ namespace EvlaRio.Core.Api
 
         public static bool IsEditable(string name)
         {
-            return !string.IsNullOrEmpty(name) && Office.Contains(System.IO.Path.GetExtension(name) ?? string.Empty);
+            return !string.IsNullOrEmpty(name) && Office.Contains(Path.GetExtension(name) ?? string.Empty);
         }
 
         // Warum eine Datei hier nicht aufgeht — oder null, wenn alles in Ordnung ist.
@@ -190,14 +190,14 @@ namespace EvlaRio.Core.Api
 
         private static bool IsOwnerFile(string path)
         {
-            string name = System.IO.Path.GetFileName(path) ?? string.Empty;
+            string name = Path.GetFileName(path) ?? string.Empty;
             return name.StartsWith("~$", StringComparison.Ordinal)
                 || (name.StartsWith(".~lock.", StringComparison.Ordinal) && name.EndsWith("#", StringComparison.Ordinal));
         }
 
         public static string Hash(System.IO.Stream content)
         {
-            using (var sha = System.Security.Cryptography.SHA256.Create())
+            using (var sha = SHA256.Create())
                 return BitConverter.ToString(sha.ComputeHash(content)).Replace("-", string.Empty);
         }
     }
@@ -259,7 +259,7 @@ namespace EvlaRio.Core.Api
         public static string NewPassword()
         {
             var bytes = new byte[10];
-            using (var random = System.Security.Cryptography.RandomNumberGenerator.Create()) random.GetBytes(bytes);
+            using (var random = RandomNumberGenerator.Create()) random.GetBytes(bytes);
             const string alphabet = "abcdefghjkmnpqrstuvwxyzABCDEFGHJKLMNPQRSTUVWXYZ23456789";
             return new string(bytes.Select(b => alphabet[b % alphabet.Length]).ToArray());
         }
@@ -275,7 +275,7 @@ namespace EvlaRio.Core.Api
 
         public static string Text(IList<SharedFile> files, DateTime until)
         {
-            var builder = new System.Text.StringBuilder();
+            var builder = new StringBuilder();
             builder.Append("Dateien zum Herunterladen (bis ").Append(until.ToString("dd.MM.yyyy")).Append("):\r\n");
             foreach (var file in files)
             {
@@ -286,13 +286,13 @@ namespace EvlaRio.Core.Api
 
         public static string Html(IList<SharedFile> files, DateTime until)
         {
-            var builder = new System.Text.StringBuilder();
+            var builder = new StringBuilder();
             builder.Append("<div style=\"border:1px solid #d0d7e2;border-radius:6px;padding:10px 14px;margin:10px 0;font-family:'Segoe UI',Arial,sans-serif;font-size:10pt;color:#1e232d\">");
             builder.Append("<div style=\"font-weight:bold;margin-bottom:6px\">Dateien zum Herunterladen (bis ").Append(until.ToString("dd.MM.yyyy")).Append(")</div>");
             foreach (var file in files)
             {
-                builder.Append("<div>&#128206; <a href=\"").Append(System.Net.WebUtility.HtmlEncode(file.Url)).Append("\">")
-                       .Append(System.Net.WebUtility.HtmlEncode(file.Name)).Append("</a> <span style=\"color:#69707a\">(")
+                builder.Append("<div>&#128206; <a href=\"").Append(WebUtility.HtmlEncode(file.Url)).Append("\">")
+                       .Append(WebUtility.HtmlEncode(file.Name)).Append("</a> <span style=\"color:#69707a\">(")
                        .Append(Size(file.Size)).Append(")</span></div>");
             }
             builder.Append("<div style=\"color:#69707a;font-size:8.5pt;margin-top:6px\">Sicher bereitgestellt über EvlaRio, gespeichert in Deutschland.</div></div>");
