@@ -8,7 +8,7 @@ namespace EvlaRio.Outlook
 {
     using Outlook = Microsoft.Office.Interop.Outlook;
 
-    // Synchronisierter Kalender (Appintegration §Synchronisierter Ordner).
+    // Synchronisierter Kalender.
     // Komplette Serien mit Ausnahmen (auch unbestimmte) per OutlookPattern-Modell.
     internal sealed class CalendarFolder : SyncFolder<CalendarEvent, AppointmentItem>
     {

@@ -6,7 +6,7 @@ using EvlaRio.Core.Api;
 
 namespace EvlaRio.Outlook
 {
-    // Synchronisierter Kontaktordner (Appintegration §Synchronisierter Ordner).
+    // Synchronisierter Kontaktordner.
     internal sealed class ContactsFolder : SyncFolder<Contact, ContactItem>
     {
         public ContactsFolder(NameSpace session, MAPIFolder folder) : base(session, folder, "IPM.Contact")

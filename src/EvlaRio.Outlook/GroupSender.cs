@@ -9,7 +9,7 @@ namespace EvlaRio.Outlook {
 	/// 
 	/// Ohne das Add-in muss jede Nachricht von Hand auf die Gruppenadresse als Absender gestellt werden.
 	/// </summary>
-	internal sealed partial class GroupSender : IDisposable {
+	internal sealed class GroupSender : IDisposable {
 		// Gruppenpostfächer erscheinen im Ordnerpfad unter \Shared\<Adresse>.
 		private static readonly Regex SharedFolder = new Regex(
 			@"\\Shared\\([^\\@\s]+@[^\\\s]+)(?:\\|$)", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);

@@ -8,7 +8,7 @@ namespace EvlaRio.Outlook {
 	/// Papierkorb des eigenen Postfachs. Wird im Papierkorb des Gruppenpostfachs gelöscht, ist das
 	/// Element danach endgültig entfernt.
 	/// </summary>
-	internal sealed partial class GroupTrash : IDisposable {
+	internal sealed class GroupTrash : IDisposable {
 		private static readonly string[] TrashNames = { "Gelöschte Elemente", "Deleted Items", "Trash" };
 
 		private readonly Microsoft.Office.Interop.Outlook.Application _app;

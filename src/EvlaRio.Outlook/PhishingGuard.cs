@@ -12,7 +12,7 @@ namespace EvlaRio.Outlook
 
     // Zeigt über verdächtigen Mails eine Warnleiste und meldet sie auf Wunsch als Phishing.
     // Die Erkennung selbst ist in EvlaRio.Core, hier nur die Bedienung.
-    internal sealed partial class PhishingGuard : IDisposable
+    internal sealed class PhishingGuard : IDisposable
     {
         // MAPI-Eigenschaft mit den Kopfzeilen der Mail, erst als Unicode, sonst als ANSI.
         private const string HeadersUnicode = "http://schemas.microsoft.com/mapi/proptag/0x007D001F";

@@ -20,7 +20,7 @@ namespace EvlaRio.Outlook
     /// Before either, the interceptor may hold the mail for the user (large attachments as cloud links); it
     /// cancels the command and re-sends the mail once the user lets it go.
     /// </summary>
-    internal sealed partial class SendGuard : IDisposable
+    internal sealed class SendGuard : IDisposable
     {
         private const string HeaderKey = "http://schemas.microsoft.com/mapi/string/{00020386-0000-0000-" +
                                          "C000-000000000046}/X-IDO-Send-At";
