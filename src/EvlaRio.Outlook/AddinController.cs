@@ -854,9 +854,9 @@ namespace EvlaRio.Outlook
         {
             get
             {
-                var a = typeof(AddinController).Assembly.GetCustomAttributes(typeof(System.Reflection.AssemblyMetadataAttribute), false);
-                var asm = a.Cast<System.Reflection.AssemblyMetadataAttribute>().FirstOrDefault(x => x.Key == "AddinVersion");
-                return asm != null && !string.IsNullOrEmpty(asm.Value) ? asm.Value : "(Entwicklung)";
+                var attributes = typeof(AddinController).Assembly.GetCustomAttributes(typeof(System.Reflection.AssemblyMetadataAttribute), false);
+                var metadata = attributes.Cast<System.Reflection.AssemblyMetadataAttribute>().FirstOrDefault(x => x.Key == "AddinVersion");
+                return metadata != null && !string.IsNullOrEmpty(metadata.Value) ? metadata.Value : "(Entwicklung)";
             }
         }
 

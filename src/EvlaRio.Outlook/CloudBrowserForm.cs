@@ -145,7 +145,7 @@ namespace EvlaRio.Outlook
             icons.Images.Add("folder", FolderIcon(Dpi.S(16)));
             icons.Images.Add("file", FileIcon(Dpi.S(16)));
             _list.SmallImageList = icons;
-            // Der Rahmen zeichnet sich der Panel-Hintergrund selbst, so blebt die Liste flach.
+            // Der Rahmen zeichnet sich der Panel-Hintergrund selbst, so bleibt die Liste flach.
             var frame = new Panel { Dock = DockStyle.Fill, Padding = new Padding(1), BackColor = Look.Line };
             frame.Controls.Add(_list);
             var listing = new Panel { Dock = DockStyle.Fill, Padding = new Padding(16, 0, 16, 8), BackColor = Look.Page };
@@ -234,7 +234,7 @@ namespace EvlaRio.Outlook
             _drive.Click += async (s, e) => await DriveAsync();
             _insert.Click += async (s, e) => await InsertAsync();
 
-            // Läuft gerade ein Fadenvorgang, darf das Fenster nicht einfach geschlossen werden.
+            // Läuft gerade ein Vorgang, darf das Fenster nicht einfach geschlossen werden.
             FormClosing += (s, e) =>
             {
                 if (_running == null) return;

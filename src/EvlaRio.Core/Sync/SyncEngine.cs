@@ -176,18 +176,18 @@ namespace EvlaRio.Core.Sync
             {
                 ct.ThrowIfCancellationRequested();
                 seen.Add(change.Uid);
-                state.Items.TryGetValue(change.Uid, out var haveRaw);
-                if (haveRaw == null && unclaimed.TryGetValue(change.Uid, out var late))
+                state.Items.TryGetValue(change.Uid, out var entry);
+                if (entry == null && unclaimed.TryGetValue(change.Uid, out var late))
                 {
-                    haveRaw = new SyncEntry
+                    entry = new SyncEntry
                     {
                         LocalId = late.LocalId,
                         ModifiedUtc = late.ModifiedUtc,
                         Version = -1,
                     };
-                    state.Items[change.Uid] = haveRaw;
+                    state.Items[change.Uid] = entry;
                 }
-                var have = haveRaw != null && current.TryGetValue(haveRaw.LocalId, out var present)
+                var have = entry != null && current.TryGetValue(entry.LocalId, out var present)
                     ? present
                     : null;
 
@@ -198,9 +198,9 @@ namespace EvlaRio.Core.Sync
                     continue;
                 }
 
-                bool localChanged = have != null && have.ModifiedUtc - haveRaw.ModifiedUtc > Tolerance;
+                bool localChanged = have != null && have.ModifiedUtc - entry.ModifiedUtc > Tolerance;
 
-                if (have == null || haveRaw.Version != change.Version || localChanged || levelChanged)
+                if (have == null || entry.Version != change.Version || localChanged || levelChanged)
                 {
                     var item = _local.Write(have?.LocalId, change.Uid, change.Item);
                     state.Items[change.Uid] = new SyncEntry
